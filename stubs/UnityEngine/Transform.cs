@@ -1,0 +1,212 @@
+// Stand-in for Unity's Transform and RectTransform: the parent/child hierarchy and plain
+// position, rotation and scale arithmetic; RectTransform only holds its layout values.
+using System.Collections;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public class Transform : Component, IEnumerable
+    {
+        internal Transform parentRef;
+        internal List<Transform> Children = new List<Transform>();
+
+        public Vector3 localPosition { get; set; }
+
+        public Quaternion localRotation { get; set; } = Quaternion.identity;
+
+        public Vector3 localScale { get; set; } = Vector3.one;
+
+        public Transform parent
+        {
+            get => parentRef;
+            set => SetParent(value, true);
+        }
+
+        public Transform root => parentRef == null ? this : parentRef.root;
+
+        public int childCount => Children.Count;
+
+        public Vector3 position
+        {
+            get => parentRef == null ? localPosition : parentRef.TransformPoint(localPosition);
+            set => localPosition = parentRef == null ? value : parentRef.InverseTransformPoint(value);
+        }
+
+        public Quaternion rotation
+        {
+            get => parentRef == null ? localRotation : parentRef.rotation * localRotation;
+            set => localRotation = parentRef == null ? value : Quaternion.Inverse(parentRef.rotation) * value;
+        }
+
+        public Vector3 lossyScale => parentRef == null ? localScale : Vector3.Scale(parentRef.lossyScale, localScale);
+
+        public Vector3 eulerAngles
+        {
+            get => rotation.eulerAngles;
+            set => rotation = Quaternion.Euler(value);
+        }
+
+        public Vector3 forward => rotation * Vector3.forward;
+
+        public Vector3 up => rotation * Vector3.up;
+
+        public Vector3 right => rotation * Vector3.right;
+
+        public Vector3 TransformPoint(Vector3 point) => position + rotation * Vector3.Scale(lossyScale, point);
+
+        public Vector3 InverseTransformPoint(Vector3 point)
+        {
+            Vector3 local = Quaternion.Inverse(rotation) * (point - position);
+            Vector3 s = lossyScale;
+            return new Vector3(s.x == 0f ? 0f : local.x / s.x, s.y == 0f ? 0f : local.y / s.y, s.z == 0f ? 0f : local.z / s.z);
+        }
+
+        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
+
+        public void SetParent(Transform newParent) => SetParent(newParent, true);
+
+        public void SetParent(Transform newParent, bool worldPositionStays)
+        {
+            Vector3 worldPosition = position;
+            Quaternion worldRotation = rotation;
+            bool wasActive = gameObject.activeInHierarchy;
+            parentRef?.Children.Remove(this);
+            parentRef = newParent;
+            newParent?.Children.Add(this);
+            if (worldPositionStays)
+            {
+                position = worldPosition;
+                rotation = worldRotation;
+            }
+
+            if (!wasActive && gameObject.activeInHierarchy)
+            {
+                gameObject.WakeTree();
+            }
+        }
+
+        public void SetPositionAndRotation(Vector3 newPosition, Quaternion newRotation)
+        {
+            position = newPosition;
+            rotation = newRotation;
+        }
+
+        public Transform GetChild(int index) => Children[index];
+
+        public int GetSiblingIndex() => parentRef == null ? 0 : parentRef.Children.IndexOf(this);
+
+        public void SetSiblingIndex(int index)
+        {
+            if (parentRef == null)
+            {
+                return;
+            }
+
+            parentRef.Children.Remove(this);
+            parentRef.Children.Insert(Mathf.Clamp(index, 0, parentRef.Children.Count), this);
+        }
+
+        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
+
+        public void SetAsFirstSibling() => SetSiblingIndex(0);
+
+        public bool IsChildOf(Transform other)
+        {
+            for (Transform t = this; t != null; t = t.parentRef)
+            {
+                if (t == other)
+                {
+                    return true;
+                }
+            }
+
+            return false;
+        }
+
+        public Transform Find(string path)
+        {
+            Transform current = this;
+            foreach (string part in path.Split('/'))
+            {
+                current = current.Children.Find(c => c.gameObject.name == part);
+                if (current == null)
+                {
+                    return null;
+                }
+            }
+
+            return current;
+        }
+
+        public void LookAt(Vector3 worldPosition) => rotation = Quaternion.LookRotation(worldPosition - position);
+
+        public IEnumerator GetEnumerator() => new List<Transform>(Children).GetEnumerator();
+    }
+
+    public class RectTransform : Transform
+    {
+        public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
+
+        public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
+
+        public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
+
+        public Vector2 anchoredPosition { get; set; }
+
+        public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
+
+        public Vector2 offsetMin
+        {
+            get => anchoredPosition - Vector2.Scale(sizeDelta, pivot);
+            set
+            {
+                Vector2 max = offsetMax;
+                sizeDelta = max - value;
+                anchoredPosition = value + Vector2.Scale(sizeDelta, pivot);
+            }
+        }
+
+        public Vector2 offsetMax
+        {
+            get => anchoredPosition + Vector2.Scale(sizeDelta, Vector2.one - pivot);
+            set
+            {
+                Vector2 min = offsetMin;
+                sizeDelta = value - min;
+                anchoredPosition = min + Vector2.Scale(sizeDelta, pivot);
+            }
+        }
+
+        /// <summary>
+        /// The rect from the parent's rect, the anchors and sizeDelta; there is no layout engine, so a
+        /// root's size is what the host side or a layout component set.
+        /// </summary>
+        public Rect rect
+        {
+            get
+            {
+                Vector2 size = sizeDelta;
+                if (parentRef is RectTransform p)
+                {
+                    Rect pr = p.rect;
+                    size += Vector2.Scale(new Vector2(pr.width, pr.height), anchorMax - anchorMin);
+                }
+
+                return new Rect(-pivot.x * size.x, -pivot.y * size.y, size.x, size.y);
+            }
+        }
+
+        public void SetSizeWithCurrentAnchors(Axis axis, float size)
+        {
+            Vector2 parentSize = parentRef is RectTransform p ? new Vector2(p.rect.width, p.rect.height) : Vector2.zero;
+            Vector2 anchored = Vector2.Scale(parentSize, anchorMax - anchorMin);
+            sizeDelta = axis == Axis.Horizontal ? new Vector2(size - anchored.x, sizeDelta.y) : new Vector2(sizeDelta.x, size - anchored.y);
+        }
+
+        public enum Axis
+        {
+            Horizontal,
+            Vertical,
+        }
+    }
+}
