@@ -131,6 +131,28 @@ namespace GalvoLia
             MissileUtils.FireMissile(attacker.corePosition, attacker, damageInfo.procChainMask, victim, damage, damageInfo.crit, GlobalEventManager.CommonAssets.missilePrefab, DamageColorIndex.Item, true);
         }
 
+        private static void TryPlasmaShrimp(OnHitProfile bank, DamageInfo damageInfo, CharacterBody attacker,
+            CharacterBody victimBody, CharacterMaster master, float proc)
+        {
+            int count = Stacks(bank.PlasmaShrimp, proc, master);
+            if (damageInfo.procChainMask.HasProc(ProcType.MissileVoid) || !victimBody || !victimBody.mainHurtBox || count <= 0) return;
+            var mask = damageInfo.procChainMask;
+            mask.AddProc(ProcType.MissileVoid);
+            // All stacks are merged into a single void missile, as with the ATG missile above.
+            OrbManager.instance.AddOrb(new MissileVoidOrb
+            {
+                origin = attacker.corePosition,
+                damageValue = Util.OnHitProcDamage(damageInfo.damage, attacker.damage, 0.4f * count),
+                isCrit = damageInfo.crit,
+                teamIndex = attacker.teamComponent ? attacker.teamComponent.teamIndex : TeamIndex.Player,
+                attacker = damageInfo.attacker,
+                procChainMask = mask,
+                procCoefficient = 0.2f,
+                damageColorIndex = DamageColorIndex.Item,
+                target = victimBody.mainHurtBox
+            });
+        }
+
         private static void TryUkulele(OnHitProfile bank, DamageInfo damageInfo, CharacterBody attacker,
             UnityEngine.GameObject victim, CharacterMaster master, float proc)
         {

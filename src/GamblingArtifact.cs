@@ -2489,7 +2489,7 @@ namespace GalvoLia
             ReleaseCursor();
         }
 
-        private static Image CreateImage(Transform parent, Color color)
+        internal static Image CreateImage(Transform parent, Color color)
         {
             GameObject imageObject = new GameObject("Image", typeof(RectTransform));
             imageObject.transform.SetParent(parent, false);
@@ -2499,7 +2499,7 @@ namespace GalvoLia
             return image;
         }
 
-        private static HGTextMeshProUGUI AddLabel(Transform parent, string text, float size, Color color, float height)
+        internal static HGTextMeshProUGUI AddLabel(Transform parent, string text, float size, Color color, float height)
         {
             GameObject labelObject = new GameObject("Label", typeof(RectTransform));
             labelObject.transform.SetParent(parent, false);

@@ -1,4 +1,7 @@
-// Stand-in for Unity's asset types: textures, sprites and materials hold their data, nothing renders.
+// Stand-in for Unity's asset types: textures hold their pixels, sprites their texture and rect;
+// nothing renders.
+using System;
+
 namespace UnityEngine
 {
     public class Texture : Object
@@ -6,15 +9,110 @@ namespace UnityEngine
         public int width { get; protected set; }
 
         public int height { get; protected set; }
+
+        public TextureWrapMode wrapMode { get; set; }
+
+        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
     }
 
     public class Texture2D : Texture
     {
+        private Color[] _pixels;
+
         public Texture2D(int width, int height)
+            : this(width, height, TextureFormat.RGBA32, true)
         {
-            this.width = width;
-            this.height = height;
         }
+
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
+        {
+            format = textureFormat;
+            Resize(width, height);
+        }
+
+        public TextureFormat format { get; private set; }
+
+        /// <summary>False once Apply(_, true) has dropped the CPU copy of the pixels.</summary>
+        public bool isReadable { get; private set; } = true;
+
+        internal void Resize(int newWidth, int newHeight)
+        {
+            width = newWidth;
+            height = newHeight;
+            _pixels = new Color[Math.Max(0, newWidth * newHeight)];
+        }
+
+        private void CheckReadable()
+        {
+            if (!isReadable)
+            {
+                throw new InvalidOperationException($"Texture '{name}' is not readable.");
+            }
+        }
+
+        /// <summary>Pixels row by row from the bottom left.</summary>
+        public void SetPixels(Color[] colors)
+        {
+            CheckReadable();
+            if (colors == null || colors.Length != _pixels.Length)
+            {
+                throw new ArgumentException("SetPixels: the array size does not match the texture size.");
+            }
+
+            Array.Copy(colors, _pixels, colors.Length);
+        }
+
+        public void SetPixel(int x, int y, Color color)
+        {
+            CheckReadable();
+            if (x >= 0 && y >= 0 && x < width && y < height)
+            {
+                _pixels[y * width + x] = color;
+            }
+        }
+
+        public Color GetPixel(int x, int y)
+        {
+            CheckReadable();
+            x = Mathf.Clamp(x, 0, width - 1);
+            y = Mathf.Clamp(y, 0, height - 1);
+            return _pixels[y * width + x];
+        }
+
+        public void Apply()
+        {
+        }
+
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false)
+        {
+            if (makeNoLongerReadable)
+            {
+                isReadable = false;
+            }
+        }
+    }
+
+    public enum TextureFormat
+    {
+        Alpha8 = 1,
+        RGB24 = 3,
+        RGBA32 = 4,
+        ARGB32 = 5,
+    }
+
+    public enum TextureWrapMode
+    {
+        Repeat = 0,
+        Clamp = 1,
+        Mirror = 2,
+        MirrorOnce = 3,
+    }
+
+    public enum FilterMode
+    {
+        Point = 0,
+        Bilinear = 1,
+        Trilinear = 2,
     }
 
     public class Sprite : Object
@@ -24,5 +122,9 @@ namespace UnityEngine
         public Rect rect { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect };
+    }
+
+    public class Font : Object
+    {
     }
 }

@@ -104,6 +104,10 @@ namespace UnityEngine
 
         public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
 
+        public static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Mathf.Min(a.x, b.x), Mathf.Min(a.y, b.y), Mathf.Min(a.z, b.z));
+
+        public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Mathf.Max(a.x, b.x), Mathf.Max(a.y, b.y), Mathf.Max(a.z, b.z));
+
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
 
         public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDistanceDelta)
@@ -202,14 +206,33 @@ namespace UnityEngine
 
         public static Quaternion Inverse(Quaternion q) => new Quaternion(-q.x, -q.y, -q.z, q.w);
 
+        /// <summary>Degrees in 0..360, for Unity's order (z, then x, then y).</summary>
         public Vector3 eulerAngles
         {
             get
             {
-                Vector3 f = this * Vector3.forward;
-                float yaw = Mathf.Atan2(f.x, f.z) * Mathf.Rad2Deg;
-                float pitch = -Mathf.Asin(Mathf.Clamp(f.y, -1f, 1f)) * Mathf.Rad2Deg;
-                return new Vector3(Mathf.Repeat(pitch, 360f), Mathf.Repeat(yaw, 360f), 0f);
+                float m02 = 2f * (x * z + w * y);
+                float m12 = 2f * (y * z - w * x);
+                float m22 = 1f - 2f * (x * x + y * y);
+                float m10 = 2f * (x * y + w * z);
+                float m11 = 1f - 2f * (x * x + z * z);
+                float pitch = -Mathf.Asin(Mathf.Clamp(m12, -1f, 1f)) * Mathf.Rad2Deg;
+                float yaw;
+                float roll;
+                if (Mathf.Abs(m12) < 0.9999f)
+                {
+                    yaw = Mathf.Atan2(m02, m22) * Mathf.Rad2Deg;
+                    roll = Mathf.Atan2(m10, m11) * Mathf.Rad2Deg;
+                }
+                else
+                {
+                    float m00 = 1f - 2f * (y * y + z * z);
+                    float m20 = 2f * (x * z - w * y);
+                    yaw = Mathf.Atan2(-m20, m00) * Mathf.Rad2Deg;
+                    roll = 0f;
+                }
+
+                return new Vector3(Mathf.Repeat(pitch, 360f), Mathf.Repeat(yaw, 360f), Mathf.Repeat(roll, 360f));
             }
         }
 
@@ -266,6 +289,14 @@ namespace UnityEngine
         }
 
         public static Color operator *(Color c, float d) => new Color(c.r * d, c.g * d, c.b * d, c.a * d);
+
+        public static bool operator ==(Color a, Color b) => a.r == b.r && a.g == b.g && a.b == b.b && a.a == b.a;
+
+        public static bool operator !=(Color a, Color b) => !(a == b);
+
+        public override bool Equals(object other) => other is Color c && this == c;
+
+        public override int GetHashCode() => r.GetHashCode() ^ (g.GetHashCode() << 2) ^ (b.GetHashCode() >> 2) ^ (a.GetHashCode() >> 1);
 
         public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
 
@@ -368,6 +399,12 @@ namespace UnityEngine
         public static float Cos(float f) => (float)Math.Cos(f);
 
         public static float Asin(float f) => (float)Math.Asin(f);
+
+        public static float Tan(float f) => (float)Math.Tan(f);
+
+        public static float Acos(float f) => (float)Math.Acos(f);
+
+        public static float Exp(float f) => (float)Math.Exp(f);
 
         public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
 

@@ -245,6 +245,22 @@ namespace UnityEngine
 
         public Component AddComponent(Type componentType)
         {
+            if (typeof(Transform).IsAssignableFrom(componentType) && components.Count > 0)
+            {
+                return ReplaceTransform(componentType);
+            }
+
+            foreach (RequireComponent required in componentType.GetCustomAttributes(typeof(RequireComponent), true))
+            {
+                foreach (Type type in required.Types)
+                {
+                    if (type != null && GetComponent(type) == null)
+                    {
+                        AddComponent(type);
+                    }
+                }
+            }
+
             Component c = (Component)Activator.CreateInstance(componentType, true);
             c.gameObjectRef = this;
             c.name = name;
@@ -264,6 +280,39 @@ namespace UnityEngine
             }
 
             return c;
+        }
+
+        /// <summary>Adding a RectTransform to an object with a plain Transform turns its Transform into one.</summary>
+        private Component ReplaceTransform(Type componentType)
+        {
+            Transform old = transform;
+            if (componentType.IsInstanceOfType(old))
+            {
+                return old;
+            }
+
+            var t = (Transform)Activator.CreateInstance(componentType, true);
+            t.gameObjectRef = this;
+            t.name = name;
+            t.parentRef = old.parentRef;
+            t.localPosition = old.localPosition;
+            t.localRotation = old.localRotation;
+            t.localScale = old.localScale;
+            if (old.parentRef != null)
+            {
+                int index = old.parentRef.Children.IndexOf(old);
+                old.parentRef.Children[index] = t;
+            }
+
+            t.Children.AddRange(old.Children);
+            foreach (Transform child in t.Children)
+            {
+                child.parentRef = t;
+            }
+
+            components[0] = t;
+            old.destroyed = true;
+            return t;
         }
 
         internal void RemoveComponent(Component c)

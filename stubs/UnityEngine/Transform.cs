@@ -10,7 +10,7 @@ namespace UnityEngine
         internal Transform parentRef;
         internal List<Transform> Children = new List<Transform>();
 
-        public Vector3 localPosition { get; set; }
+        public virtual Vector3 localPosition { get; set; }
 
         public Quaternion localRotation { get; set; } = Quaternion.identity;
 
@@ -44,6 +44,12 @@ namespace UnityEngine
         {
             get => rotation.eulerAngles;
             set => rotation = Quaternion.Euler(value);
+        }
+
+        public Vector3 localEulerAngles
+        {
+            get => localRotation.eulerAngles;
+            set => localRotation = Quaternion.Euler(value);
         }
 
         public Vector3 forward => rotation * Vector3.forward;
@@ -151,7 +157,43 @@ namespace UnityEngine
 
         public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
 
+        /// <summary>The pivot's place relative to the anchor reference point in the parent's rect.</summary>
         public Vector2 anchoredPosition { get; set; }
+
+        private float _localZ;
+
+        /// <summary>The anchor reference point (inside the anchors, at the pivot's fraction) in the parent's local space.</summary>
+        private Vector2 AnchorReference
+        {
+            get
+            {
+                if (!(parentRef is RectTransform p))
+                {
+                    return Vector2.zero;
+                }
+
+                Rect pr = p.rect;
+                Vector2 at = anchorMin + Vector2.Scale(anchorMax - anchorMin, pivot);
+                return new Vector2(pr.x + pr.width * at.x, pr.y + pr.height * at.y);
+            }
+        }
+
+        /// <summary>Follows from the anchors and anchoredPosition, as in Unity.</summary>
+        public override Vector3 localPosition
+        {
+            get
+            {
+                Vector2 reference = AnchorReference;
+                return new Vector3(reference.x + anchoredPosition.x, reference.y + anchoredPosition.y, _localZ);
+            }
+
+            set
+            {
+                Vector2 reference = AnchorReference;
+                anchoredPosition = new Vector2(value.x - reference.x, value.y - reference.y);
+                _localZ = value.z;
+            }
+        }
 
         public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
 
@@ -194,6 +236,25 @@ namespace UnityEngine
 
                 return new Rect(-pivot.x * size.x, -pivot.y * size.y, size.x, size.y);
             }
+        }
+
+        /// <summary>Bottom-left, top-left, top-right, bottom-right of the rect, in world space.</summary>
+        public void GetWorldCorners(Vector3[] fourCornersArray)
+        {
+            GetLocalCorners(fourCornersArray);
+            for (int i = 0; i < 4; i++)
+            {
+                fourCornersArray[i] = TransformPoint(fourCornersArray[i]);
+            }
+        }
+
+        public void GetLocalCorners(Vector3[] fourCornersArray)
+        {
+            Rect r = rect;
+            fourCornersArray[0] = new Vector3(r.xMin, r.yMin, 0f);
+            fourCornersArray[1] = new Vector3(r.xMin, r.yMax, 0f);
+            fourCornersArray[2] = new Vector3(r.xMax, r.yMax, 0f);
+            fourCornersArray[3] = new Vector3(r.xMax, r.yMin, 0f);
         }
 
         public void SetSizeWithCurrentAnchors(Axis axis, float size)

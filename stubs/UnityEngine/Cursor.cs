@@ -1,0 +1,17 @@
+// Stand-in for Unity's Cursor: holds its lock state and visibility.
+namespace UnityEngine
+{
+    public static class Cursor
+    {
+        public static CursorLockMode lockState { get; set; }
+
+        public static bool visible { get; set; } = true;
+    }
+
+    public enum CursorLockMode
+    {
+        None = 0,
+        Locked = 1,
+        Confined = 2,
+    }
+}

@@ -1,0 +1,41 @@
+// Stand-in for Unity's AsyncOperationHandle<T>: an operation that is already done when handed out.
+using System;
+
+namespace UnityEngine.ResourceManagement.AsyncOperations
+{
+    public enum AsyncOperationStatus
+    {
+        None,
+        Succeeded,
+        Failed,
+    }
+
+    public struct AsyncOperationHandle<TObject>
+    {
+        public AsyncOperationHandle(TObject result, AsyncOperationStatus status, Exception exception)
+        {
+            Result = result;
+            Status = status;
+            OperationException = exception;
+        }
+
+        public TObject Result { get; }
+
+        public AsyncOperationStatus Status { get; }
+
+        public Exception OperationException { get; }
+
+        public bool IsDone => true;
+
+        /// <summary>The operation is already done, so a handler added here runs at once.</summary>
+        public event Action<AsyncOperationHandle<TObject>> Completed
+        {
+            add => value?.Invoke(this);
+            remove
+            {
+            }
+        }
+
+        public TObject WaitForCompletion() => Result;
+    }
+}
