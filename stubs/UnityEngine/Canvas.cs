@@ -1,6 +1,6 @@
 // Stand-in for Unity's Canvas: a root screen-space canvas spans the Screen (its RectTransform is
 // placed at the screen centre, sized to the screen over its scale factor), so UI world space is
-// screen pixels; ForceUpdateCanvases and each frame refresh that and run the layout pass.
+// screen pixels; ForceUpdateCanvases and each frame refresh that.
 using System.Linq;
 using UnityEngine.UI;
 
@@ -51,11 +51,7 @@ namespace UnityEngine
             }
         }
 
-        private void Refresh()
-        {
-            PlaceOnScreen();
-            LayoutRebuilder.ForceRebuildLayoutImmediate(transform as RectTransform);
-        }
+        private void Refresh() => PlaceOnScreen();
 
         internal void PlaceOnScreen()
         {

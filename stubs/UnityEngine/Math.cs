@@ -402,10 +402,6 @@ namespace UnityEngine
 
         public static float Tan(float f) => (float)Math.Tan(f);
 
-        public static float Acos(float f) => (float)Math.Acos(f);
-
-        public static float Exp(float f) => (float)Math.Exp(f);
-
         public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
 
         public static float Floor(float f) => (float)Math.Floor(f);

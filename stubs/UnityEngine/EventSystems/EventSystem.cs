@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.EventSystems: the event system (current one), UI behaviour base, raycaster
-// base, pointer event data and the click handler interface.
+// base, pointer event data and the pointer handler interfaces.
 using System.Collections.Generic;
 
 namespace UnityEngine.EventSystems
@@ -78,5 +78,15 @@ namespace UnityEngine.EventSystems
     public interface IPointerClickHandler : IEventSystemHandler
     {
         void OnPointerClick(PointerEventData eventData);
+    }
+
+    public interface IPointerEnterHandler : IEventSystemHandler
+    {
+        void OnPointerEnter(PointerEventData eventData);
+    }
+
+    public interface IPointerExitHandler : IEventSystemHandler
+    {
+        void OnPointerExit(PointerEventData eventData);
     }
 }

@@ -8,6 +8,8 @@ namespace UnityEngine.Events
 
     public delegate void UnityAction<T0>(T0 arg0);
 
+    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
+
     public class UnityEvent
     {
         private readonly List<UnityAction> _listeners = new List<UnityAction>();
@@ -50,8 +52,4 @@ namespace UnityEngine.Events
             }
         }
     }
-}
-        }
-    }
-}
 }

@@ -56,7 +56,7 @@ namespace UnityEngine.Networking
         {
             isConnected = false;
             allClients.Remove(this);
-            NetworkServer.RemoveConnection(connection.connectionId);
+            NetworkServer.RemoveConnection(connection.serverSide);
         }
 
         public static void ShutdownAll()

@@ -30,9 +30,9 @@ namespace UnityEngine.Networking
             return true;
         }
 
-        internal static void RemoveConnection(int connectionId) => Connections.RemoveAll(c => c.connectionId == connectionId);
+        internal static void RemoveConnection(NetworkConnection conn) => Connections.Remove(conn);
 
-        /// <summary>Sends to every connection; true when every send found its client.</summary>
+        /// <summary>Sends to every connection; true when each one's client had a handler for it.</summary>
         public static bool SendToAll(short msgType, MessageBase msg)
         {
             bool all = true;

@@ -49,7 +49,6 @@ namespace TMPro
 
         /// <summary>Estimated: longest line x 0.5 x fontSize.</summary>
         public float preferredWidth => GetParsedText().Split('\n').Max(line => line.Length) * fontSize * 0.5f;
-
     }
 
     public class TextMeshProUGUI : TMP_Text
