@@ -32,6 +32,7 @@ namespace GalvoLia.Example
             Engine.Reset();
             NetworkServer.Reset();
             NetworkClient.ShutdownAll();
+            AkSoundEngine.Term();
             Chat.Clear();
             _stage = 0;
         }
@@ -116,7 +117,9 @@ namespace GalvoLia.Example
 
             _stage++;
             Object.Destroy(Stage.instance ? Stage.instance.gameObject : null);
-            Stage stage = new GameObject("Stage").AddComponent<Stage>();
+            GameObject sceneObject = new GameObject("SceneInfo");
+            sceneObject.AddComponent<SceneInfo>().sceneDef = scene;
+            Stage stage = sceneObject.AddComponent<Stage>();
             stage.sceneDef = scene;
             Step(1);
             return stage;
@@ -158,6 +161,10 @@ namespace GalvoLia.Example
             body.baseMaxHealth = health;
             prefab.AddComponent<HealthComponent>();
             prefab.AddComponent<TeamComponent>();
+            prefab.AddComponent<InputBankTest>();
+            GameObject hurtBox = new GameObject("HurtBox");
+            hurtBox.transform.SetParent(prefab.transform, false);
+            hurtBox.AddComponent<HurtBox>();
             return prefab;
         }
     }

@@ -227,7 +227,8 @@ namespace GalvoLia
             // Writes _red without a broadcast. Every caller reaches this with the light already
             // off.
             _red = red;
-            var gap = RandomRange(_minGap, _maxGap, 2f, 25f);
+            // Doubled artifacts halve the wait: it is divided by the level.
+            var gap = RandomRange(_minGap, _maxGap, 2f, 25f) / level;
             _nextChange = Time.fixedTime + gap;
             _scheduled = true;
         }

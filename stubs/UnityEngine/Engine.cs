@@ -92,6 +92,7 @@ namespace UnityEngine
         public static void Gui(Event e)
         {
             Event.current = e;
+            GUI.Drawn.Clear();
             foreach (Behaviour b in Live())
             {
                 Send(b, "OnGUI");

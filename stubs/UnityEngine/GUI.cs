@@ -1,71 +1,28 @@
-// Stand-in for Unity's immediate-mode GUI: calls are accepted and draw nothing; GUI.Button answers
-// true when the current event is a left MouseDown inside its rect (and uses the event).
+// Stand-in for Unity's immediate-mode GUI: nothing is drawn, but each label and texture drawn
+// during the current event is listed in Drawn.
+using System.Collections.Generic;
+
 namespace UnityEngine
 {
     public static class GUI
     {
+        /// <summary>What the current IMGUI event drew, in order; Engine.Gui clears it per event.</summary>
+        public static readonly List<(Rect rect, string text, Texture texture, Color color)> Drawn = new List<(Rect, string, Texture, Color)>();
+
         public static int depth { get; set; }
 
         public static Color color { get; set; } = Color.white;
 
-        public static bool enabled { get; set; } = true;
-
         public static GUISkin skin { get; set; } = new GUISkin();
 
-        public static void Label(Rect position, string text)
-        {
-        }
+        public static void Label(Rect position, string text, GUIStyle style) => Drawn.Add((position, text, null, color));
 
-        public static void Label(Rect position, string text, GUIStyle style)
-        {
-        }
-
-        public static void Label(Rect position, GUIContent content)
-        {
-        }
-
-        public static void Label(Rect position, GUIContent content, GUIStyle style)
-        {
-        }
-
-        public static void DrawTexture(Rect position, Texture image)
-        {
-        }
-
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode)
-        {
-        }
-
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend)
-        {
-        }
-
-        public static bool Button(Rect position, string text) => Clicked(position);
-
-        public static bool Button(Rect position, string text, GUIStyle style) => Clicked(position);
-
-        public static bool Button(Rect position, GUIContent content) => Clicked(position);
-
-        public static bool Button(Rect position, GUIContent content, GUIStyle style) => Clicked(position);
-
-        private static bool Clicked(Rect position)
-        {
-            Event e = Event.current;
-            if (!enabled || e == null || e.type != EventType.MouseDown || e.button != 0 || !position.Contains(e.mousePosition))
-            {
-                return false;
-            }
-
-            e.Use();
-            return true;
-        }
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) => Drawn.Add((position, null, image, color));
     }
 
     public class GUISkin : ScriptableObject
     {
         public GUIStyle label { get; set; } = new GUIStyle();
-
-        public GUIStyle button { get; set; } = new GUIStyle();
     }
 
     public class GUIStyle
@@ -76,16 +33,10 @@ namespace UnityEngine
 
         public GUIStyle(GUIStyle other)
         {
-            if (other == null)
-            {
-                return;
-            }
-
             fontSize = other.fontSize;
             fontStyle = other.fontStyle;
             alignment = other.alignment;
-            normal = new GUIStyleState { textColor = other.normal.textColor, background = other.normal.background };
-            padding = new RectOffset(other.padding.left, other.padding.right, other.padding.top, other.padding.bottom);
+            normal = new GUIStyleState { textColor = other.normal.textColor };
         }
 
         public int fontSize { get; set; }
@@ -95,31 +46,11 @@ namespace UnityEngine
         public TextAnchor alignment { get; set; }
 
         public GUIStyleState normal { get; set; } = new GUIStyleState();
-
-        public RectOffset padding { get; set; } = new RectOffset();
     }
 
     public class GUIStyleState
     {
         public Color textColor { get; set; } = Color.black;
-
-        public Texture2D background { get; set; }
-    }
-
-    public class GUIContent
-    {
-        public GUIContent()
-        {
-        }
-
-        public GUIContent(string text)
-        {
-            this.text = text;
-        }
-
-        public string text { get; set; } = "";
-
-        public Texture image { get; set; }
     }
 
     public class RectOffset

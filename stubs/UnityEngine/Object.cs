@@ -398,8 +398,9 @@ namespace UnityEngine
                 }
             }
 
+            // The copied Transform still shares the original's child list: it gets its own.
             Transform t = copy.transform;
-            t.Children.Clear();
+            t.Children = new List<Transform>();
             t.parentRef = null;
             foreach (Transform child in original.transform.Children)
             {

@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
+using BepInEx.Configuration;
 using GalvoLia.Example;
 using RoR2;
 using Xunit;
@@ -33,6 +36,27 @@ namespace GalvoLia.Tests
         }
 
         protected GalvoLiaPlugin Plugin { get; }
+
+        /// <summary>
+        /// Starts a run with the Artifact of Artifacts and def selected, leaves only def in the zone
+        /// pool and begins the first stage, whose zone pick doubles def (effect level 2).
+        /// </summary>
+        protected static Run StartRunDoubled(ArtifactDef def)
+        {
+            Run run = Host.StartRun(new[] { ArtifactRegistry.Artifacts, def });
+            // The pool takes the catalog's artifacts in the plug-in's Update.
+            Host.Step(1);
+            var pool = (Dictionary<string, ConfigEntry<bool>>)typeof(ArtifactsArtifact)
+                .GetField("Pool", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            foreach (KeyValuePair<string, ConfigEntry<bool>> entry in pool)
+            {
+                entry.Value.Value = entry.Key == def.cachedName;
+            }
+
+            Host.BeginStage();
+            Assert.Equal(2, ArtifactRegistry.GetEffectLevel(def));
+            return run;
+        }
 
         public void Dispose()
         {
