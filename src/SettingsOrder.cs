@@ -24,12 +24,12 @@ namespace GalvoLia
 
                 FieldInfo collectionsField = collection.GetType().GetField("_optionCollections", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                 IDictionary collections = collectionsField?.GetValue(collection) as IDictionary;
-                if (collections == null || !collections.Contains("Ed.GalvoLia"))
+                if (collections == null || !collections.Contains(GalvoLiaPlugin.PluginGUID))
                 {
                     return;
                 }
 
-                SortCategories(collections["Ed.GalvoLia"]);
+                SortCategories(collections[GalvoLiaPlugin.PluginGUID]);
             }
             catch (Exception e)
             {
