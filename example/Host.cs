@@ -34,6 +34,8 @@ namespace GalvoLia.Example
             NetworkClient.ShutdownAll();
             AkSoundEngine.Term();
             Chat.Clear();
+            // The next game builds its item catalog anew.
+            ItemCatalog.availability = new ResourceAvailability();
             _stage = 0;
         }
 
