@@ -5,6 +5,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using RoR2;
 
 namespace GalvoLia.Example
@@ -44,6 +45,7 @@ namespace GalvoLia.Example
                 artifacts.Add(def);
             }
 
+            Console.WriteLine("Run with: " + string.Join(", ", artifacts.Select(def => Language.GetString(def.nameToken))));
             Host.StartRun(artifacts);
             CharacterMaster player = Host.AddPlayer("Player");
             player.inventory.GiveItemPermanent(items[0].itemIndex, 3);
