@@ -74,8 +74,8 @@ internal static class CopulationArtifact
         // These fallbacks equal the Bind defaults and are used when Bind has not run.
         float requireSeconds = _proximity != null ? _proximity.Value : 5f;
         float cooldown = _cooldown != null ? _cooldown.Value : 60f;
-        float closerTime = requireSeconds;
-        // Only the cooldown is divided by the level. For example, 60s at level 2 gives 30s, and at
+        float closerTime = level >= 2 ? requireSeconds / level : requireSeconds;
+        // Both are divided by the level. For example, a 60s cooldown at level 2 gives 30s, and at
         // level 3 gives 20s.
         float closerCooldown = level >= 2 ? cooldown / level : cooldown;
         float now = Time.time;
