@@ -2434,6 +2434,14 @@ namespace GalvoLia
 
         private static void PauseIfSolo()
         {
+            if (PlayerCharacterMasterController.instances.Count != 1)
+            {
+                return;
+            }
+
+            _savedTimeScale = Time.timeScale;
+            Time.timeScale = 0f;
+            _pausedTime = true;
         }
 
         private static void CloseMenu(bool restoreTime)

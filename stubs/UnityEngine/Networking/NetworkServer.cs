@@ -68,10 +68,12 @@ namespace UnityEngine.Networking
 
         public static GameObject FindLocalObject(NetworkInstanceId netId) => Loopback.FindObject(netId);
 
-        /// <summary>Forgets handlers and connections and goes inactive, for a fresh start.</summary>
+        /// <summary>
+        /// Host side, between games: forgets the connections and goes inactive. The handlers stay, as
+        /// the process that registered them does.
+        /// </summary>
         public static void Reset()
         {
-            Handlers.Clear();
             Connections.Clear();
             active = false;
         }
