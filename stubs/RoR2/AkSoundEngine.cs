@@ -39,9 +39,6 @@ public static class AkSoundEngine
 
     public static bool IsInitialized() => _initialized;
 
-    /// <summary>Banks loaded, by id, with their bytes.</summary>
-    public static IReadOnlyDictionary<uint, byte[]> LoadedBanks => Banks;
-
     /// <summary>Events posted so far, in order, with the id of the object and the playing id.</summary>
     public static IReadOnlyList<(string eventName, ulong gameObjectId, uint playingId)> PostedEvents => Posted;
 

@@ -20,12 +20,6 @@ namespace RoR2
             return i >= 0 && i < _buffDefs.Length ? _buffDefs[i] : null;
         }
 
-        public static BuffIndex FindBuffIndex(string buffName)
-        {
-            BuffDef def = _buffDefs.FirstOrDefault(d => d && d.name == buffName);
-            return def ? def.buffIndex : BuffIndex.None;
-        }
-
         /// <summary>The game's catalog setter, run through its hook chain.</summary>
         public static void SetBuffDefs(BuffDef[] newBuffDefs) =>
             On.RoR2.BuffCatalog.SetBuffDefs_Chain(SetBuffDefsOrig)(newBuffDefs);

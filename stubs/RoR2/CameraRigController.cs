@@ -29,8 +29,6 @@ namespace RoR2
         /// <summary>The object the rig switches to at its next update.</summary>
         public GameObject nextTarget { get; set; }
 
-        public LocalUser localUserViewer => viewer ? viewer.localUser : null;
-
         private void OnEnable()
         {
             if (!InstancesList.Contains(this))

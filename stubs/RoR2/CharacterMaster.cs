@@ -186,13 +186,6 @@ namespace RoR2
             }
         }
 
-        /// <summary>Dead with no living body (this stand-in has no extra lives).</summary>
-        public bool IsDeadAndOutOfLivesServer()
-        {
-            CharacterBody body = GetBody();
-            return lostBodyToDeath && (!body || !body.healthComponent || !body.healthComponent.alive);
-        }
-
         public struct RespawnArgs
         {
             public Vector3 footPosition;

@@ -19,8 +19,6 @@ namespace RoR2
 
         public ReadOnlyCollection<CharacterMaster> readOnlyMembersList => _members.AsReadOnly();
 
-        public int memberCount => _members.Count;
-
         public bool defeatedServer { get; private set; }
 
         public void AddMember(CharacterMaster memberMaster)

@@ -16,8 +16,6 @@ namespace RoR2.ConVar
 
         public string helpText { get; }
 
-        public abstract void SetString(string newValue);
-
         public abstract string GetString();
     }
 }

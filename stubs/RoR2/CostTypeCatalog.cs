@@ -127,8 +127,6 @@ namespace RoR2
             [CostTypeIndex.LunarItemOrEquipment] = new CostTypeDef { costTypeIndex = CostTypeIndex.LunarItemOrEquipment, itemTier = ItemTier.Lunar, colorIndex = ColorCatalog.ColorIndex.LunarItem },
         };
 
-        public static int costTypeCount => Defs.Count;
-
         public static CostTypeDef GetCostTypeDef(CostTypeIndex costTypeIndex) =>
             Defs.TryGetValue(costTypeIndex, out CostTypeDef def) ? def : null;
     }

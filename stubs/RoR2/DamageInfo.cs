@@ -17,8 +17,6 @@ namespace RoR2
         public Vector3 position;
         public Vector3 force;
         public bool rejected;
-        public bool canRejectForce = true;
-
         /// <summary>The damage-over-time kind this hit is a tick of, None for a direct hit.</summary>
         public DotController.DotIndex dotIndex = DotController.DotIndex.None;
     }

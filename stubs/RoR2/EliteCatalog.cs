@@ -12,11 +12,7 @@ namespace RoR2
 
     public class EliteDef : ScriptableObject
     {
-        public string modifierToken = "";
         public EquipmentDef eliteEquipmentDef;
-        public float healthBoostCoefficient = 1f;
-        public float damageBoostCoefficient = 1f;
-
         /// <summary>Set by EliteCatalog when the host registers its defs.</summary>
         public EliteIndex eliteIndex { get; set; } = EliteIndex.None;
     }
@@ -24,14 +20,6 @@ namespace RoR2
     public static class EliteCatalog
     {
         private static EliteDef[] _eliteDefs = Array.Empty<EliteDef>();
-
-        public static int eliteCount => _eliteDefs.Length;
-
-        public static EliteDef GetEliteDef(EliteIndex eliteIndex)
-        {
-            int i = (int)eliteIndex;
-            return i >= 0 && i < _eliteDefs.Length ? _eliteDefs[i] : null;
-        }
 
         /// <summary>The elite whose aspect is this equipment, or null.</summary>
         public static EliteDef GetEliteDefFromEquipmentIndex(EquipmentIndex equipmentIndex)
@@ -50,16 +38,6 @@ namespace RoR2
             }
 
             return null;
-        }
-
-        /// <summary>The game's catalog setter: numbers the defs.</summary>
-        public static void SetEliteDefs(EliteDef[] newEliteDefs)
-        {
-            _eliteDefs = newEliteDefs ?? Array.Empty<EliteDef>();
-            for (int i = 0; i < _eliteDefs.Length; i++)
-            {
-                _eliteDefs[i].eliteIndex = (EliteIndex)i;
-            }
         }
     }
 }

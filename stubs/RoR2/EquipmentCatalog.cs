@@ -17,19 +17,6 @@ namespace RoR2
             return i >= 0 && i < _equipmentDefs.Length ? _equipmentDefs[i] : null;
         }
 
-        public static EquipmentIndex FindEquipmentIndex(string equipmentName)
-        {
-            for (int i = 0; i < _equipmentDefs.Length; i++)
-            {
-                if (_equipmentDefs[i] && _equipmentDefs[i].name == equipmentName)
-                {
-                    return (EquipmentIndex)i;
-                }
-            }
-
-            return EquipmentIndex.None;
-        }
-
         /// <summary>The game's catalog setter: numbers the defs, rebuilds the pickups and marks the catalog available.</summary>
         public static void SetEquipmentDefs(EquipmentDef[] newEquipmentDefs)
         {

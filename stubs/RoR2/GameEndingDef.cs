@@ -6,6 +6,5 @@ namespace RoR2
     public class GameEndingDef : ScriptableObject
     {
         public string cachedName;
-        public bool isWin;
     }
 }

@@ -54,10 +54,6 @@ namespace RoR2
 
         public float combinedHealth => health + shield + barrier;
 
-        public float combinedHealthFraction => fullCombinedHealth > 0f ? combinedHealth / fullCombinedHealth : 0f;
-
-        public float missingCombinedHealth => fullCombinedHealth - (health + shield);
-
         public bool alive => health > 0f;
 
         /// <summary>Fills health and shield on a fresh body (called from CharacterBody.Start).</summary>

@@ -24,8 +24,6 @@ namespace RoR2
             unavailable,
         }
 
-        public IReadOnlyList<Renderer> targetRenderers => _targetRenderers;
-
         public void SetTargetRendererList(List<Renderer> rendererList)
         {
             _targetRenderers.Clear();

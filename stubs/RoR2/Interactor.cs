@@ -22,8 +22,6 @@ namespace RoR2
 
     public class Interactor : MonoBehaviour
     {
-        public float maxInteractionDistance = 1f;
-
         /// <summary>Interacts with the first interactable on the object if it is available to this interactor.</summary>
         public void AttemptInteraction(GameObject interactableObject)
         {

@@ -65,8 +65,6 @@ namespace RoR2
 
         public event Action onEquipmentChanged;
 
-        public uint infusionBonus;
-
         // ----- items: giving -----
 
         /// <summary>Gives permanent items (the general give), through its hook chain.</summary>
@@ -140,19 +138,6 @@ namespace RoR2
 
         public void RemoveItemPermanent(ItemDef itemDef, int count = 1) => RemoveItemPermanent(itemDef ? itemDef.itemIndex : ItemIndex.None, count);
 
-        public void RemoveItemTemp(ItemIndex itemIndex, int count = 1)
-        {
-            int take = Held(tempItemStacks, itemIndex, count);
-            DropTempEntries(itemIndex, take);
-            Change(tempItemStacks, itemIndex, -take);
-        }
-
-        public void RemoveItemRented(ItemIndex itemIndex, int count = 1) =>
-            Change(rentedItemStacks, itemIndex, -Held(rentedItemStacks, itemIndex, count));
-
-        public void RemoveItemChanneled(ItemIndex itemIndex, int count = 1) =>
-            Change(channeledItemStacks, itemIndex, -Held(channeledItemStacks, itemIndex, count));
-
         /// <summary>Sets this inventory's permanent items to another's (the other kinds are cleared).</summary>
         public void CopyItemsFrom(Inventory other)
         {
@@ -206,11 +191,7 @@ namespace RoR2
 
         public int GetItemCountPermanent(ItemDef itemDef) => GetItemCountPermanent(itemDef ? itemDef.itemIndex : ItemIndex.None);
 
-        public int GetItemCountTemp(ItemIndex itemIndex) => tempItemStacks.Get(itemIndex);
-
         public int GetItemCountRented(ItemIndex itemIndex) => rentedItemStacks.Get(itemIndex);
-
-        public int GetItemCountChanneled(ItemIndex itemIndex) => channeledItemStacks.Get(itemIndex);
 
         /// <summary>The count that takes effect in play, through its hook chain.</summary>
         public int GetItemCountEffective(ItemIndex itemIndex) =>
@@ -224,28 +205,9 @@ namespace RoR2
         private static int GetItemCountEffectiveDefOrig(Inventory self, ItemDef itemDef) =>
             itemDef ? self.effectiveItemStacks.Get(itemDef.itemIndex) : 0;
 
-        public int GetTotalItemCountOfTier(ItemTier tier)
-        {
-            int total = 0;
-            foreach (ItemIndex item in itemAcquisitionOrder)
-            {
-                ItemDef def = ItemCatalog.GetItemDef(item);
-                if (def && def.tier == tier)
-                {
-                    total += GetItemCount(item);
-                }
-            }
-
-            return total;
-        }
-
         // ----- equipment -----
 
         public EquipmentIndex currentEquipmentIndex => GetEquipmentIndex();
-
-        public EquipmentState currentEquipmentState => GetEquipment(0);
-
-        public int GetEquipmentSlotCount() => _equipmentSlots.Length;
 
         public EquipmentIndex GetEquipmentIndex() => GetEquipment(0).equipmentIndex;
 

@@ -23,8 +23,6 @@ namespace RoR2
                 this.lendeeInventory = lendeeInventory;
             }
 
-            public bool hasItemsToReclaim => stolenItemStacks.Count > 0 || reclaimableItemStacks.Count > 0;
-
             /// <summary>Moves up to count permanent copies from the victim to the lendee; returns how many moved.</summary>
             public int StealItem(ItemIndex itemIndex, int count)
             {

@@ -6,7 +6,6 @@ namespace RoR2
     public struct LayerIndex
     {
         public static readonly LayerIndex world = new LayerIndex(11);
-        public static readonly LayerIndex defaultLayer = new LayerIndex(0);
         public static readonly LayerIndex entityPrecise = new LayerIndex(15);
         public static readonly LayerIndex projectile = new LayerIndex(14);
         public static readonly LayerIndex pickups = new LayerIndex(13);

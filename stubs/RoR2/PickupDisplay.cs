@@ -16,8 +16,6 @@ namespace RoR2
 
         public PickupIndex GetPickupIndex() => _pickup.pickupIndex;
 
-        public UniquePickup GetPickup() => _pickup;
-
         public void SetPickup(ref UniquePickup newPickup, bool newHidden) =>
             On.RoR2.PickupDisplay.SetPickup_Chain(SetPickupOrig)(this, ref newPickup, newHidden);
 

@@ -24,11 +24,6 @@ namespace RoR2
             mask |= 1u << (int)procType;
         }
 
-        public void RemoveProc(ProcType procType)
-        {
-            mask &= ~(1u << (int)procType);
-        }
-
         public bool HasProc(ProcType procType) => (mask & (1u << (int)procType)) != 0;
 
         public override string ToString() => mask.ToString();

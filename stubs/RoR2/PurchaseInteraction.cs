@@ -14,8 +14,6 @@ namespace RoR2
         public bool automaticallyScaleCostWithDifficulty = true;
         public bool setUnavailableOnTeleporterActivated;
         public bool isShrine;
-        public bool isGoldShrine;
-
         /// <summary>The interactor of the last purchase that went through.</summary>
         public Interactor lastActivator;
 

@@ -7,14 +7,6 @@ namespace RoR2
     {
         private readonly Dictionary<RuleDef, RuleChoiceDef> _choices = new Dictionary<RuleDef, RuleChoiceDef>();
 
-        public void ApplyChoice(RuleChoiceDef choiceDef)
-        {
-            if (choiceDef?.ruleDef != null)
-            {
-                _choices[choiceDef.ruleDef] = choiceDef;
-            }
-        }
-
         /// <summary>The choice taken for a rule, else its default choice.</summary>
         public RuleChoiceDef GetRuleChoice(RuleDef ruleDef)
         {

@@ -10,8 +10,6 @@ namespace RoR2
     public class SceneDirector : MonoBehaviour
     {
         public int interactableCredit;
-        public int monsterCredit;
-
         /// <summary>The stage's interactable cards (set by the host side, as the stage info would).</summary>
         public DirectorCardCategorySelection interactableCategories;
 

@@ -4,7 +4,5 @@ namespace UnityEngine
     public static class Application
     {
         public static bool isPlaying { get; set; } = true;
-
-        public static string persistentDataPath { get; set; } = System.AppContext.BaseDirectory;
     }
 }

@@ -62,23 +62,6 @@ namespace UnityEngine
             Array.Copy(colors, _pixels, colors.Length);
         }
 
-        public void SetPixel(int x, int y, Color color)
-        {
-            CheckReadable();
-            if (x >= 0 && y >= 0 && x < width && y < height)
-            {
-                _pixels[y * width + x] = color;
-            }
-        }
-
-        public Color GetPixel(int x, int y)
-        {
-            CheckReadable();
-            x = Mathf.Clamp(x, 0, width - 1);
-            y = Mathf.Clamp(y, 0, height - 1);
-            return _pixels[y * width + x];
-        }
-
         public void Apply()
         {
         }

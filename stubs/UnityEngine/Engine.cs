@@ -159,8 +159,6 @@ namespace UnityEngine
 
         public static int frameCount { get; private set; }
 
-        public static float realtimeSinceStartup => unscaledTime;
-
         internal static void Advance(float dt)
         {
             frameCount++;

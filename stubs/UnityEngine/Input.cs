@@ -23,8 +23,6 @@ namespace UnityEngine
 
         public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
 
-        public static bool GetKey(KeyCode key) => Held.Contains(key);
-
         internal static void EndFrame() => Down.Clear();
     }
 

@@ -19,8 +19,6 @@ namespace UnityEngine
     {
         private readonly Dictionary<string, float> _floats = new Dictionary<string, float>();
 
-        public bool isEmpty => _floats.Count == 0;
-
         public void Clear() => _floats.Clear();
 
         internal void CopyFrom(MaterialPropertyBlock other)

@@ -117,8 +117,6 @@ namespace UnityEngine
             return m <= maxDistanceDelta || m == 0f ? target : current + d / m * maxDistanceDelta;
         }
 
-        public static Vector3 ProjectOnPlane(Vector3 v, Vector3 normal) => v - normal.normalized * Dot(v, normal.normalized);
-
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
 
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
@@ -278,10 +276,6 @@ namespace UnityEngine
 
         public static Color green => new Color(0f, 1f, 0f);
 
-        public static Color yellow => new Color(1f, 0.92f, 0.016f);
-
-        public static Color gray => new Color(0.5f, 0.5f, 0.5f);
-
         public static Color Lerp(Color a, Color b, float t)
         {
             t = Mathf.Clamp01(t);
@@ -438,8 +432,6 @@ namespace UnityEngine
             t = -2f * t * t * t + 3f * t * t;
             return to * t + from * (1f - t);
         }
-
-        public static bool Approximately(float a, float b) => Abs(b - a) < Max(1e-6f * Max(Abs(a), Abs(b)), Epsilon * 8f);
     }
 
     public static class Random
@@ -483,8 +475,6 @@ namespace UnityEngine
                 return v;
             }
         }
-
-        public static Vector3 onUnitSphere => insideUnitSphere.normalized;
 
         public static Quaternion rotationUniform => Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f));
     }

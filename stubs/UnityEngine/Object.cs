@@ -581,8 +581,6 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        public bool useGUILayout { get; set; } = true;
-
         public void Invoke(string methodName, float time)
         {
             Engine.Schedule(Time.time + time, () =>
@@ -592,10 +590,6 @@ namespace UnityEngine
                     Engine.Send(this, methodName);
                 }
             });
-        }
-
-        public void CancelInvoke()
-        {
         }
     }
 }

@@ -67,8 +67,6 @@ namespace UnityEngine
             return new Vector3(s.x == 0f ? 0f : local.x / s.x, s.y == 0f ? 0f : local.y / s.y, s.z == 0f ? 0f : local.z / s.z);
         }
 
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-
         public void SetParent(Transform newParent) => SetParent(newParent, true);
 
         public void SetParent(Transform newParent, bool worldPositionStays)
@@ -114,8 +112,6 @@ namespace UnityEngine
 
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-
         public bool IsChildOf(Transform other)
         {
             for (Transform t = this; t != null; t = t.parentRef)
@@ -143,8 +139,6 @@ namespace UnityEngine
 
             return current;
         }
-
-        public void LookAt(Vector3 worldPosition) => rotation = Quaternion.LookRotation(worldPosition - position);
 
         public IEnumerator GetEnumerator() => new List<Transform>(Children).GetEnumerator();
     }
@@ -255,13 +249,6 @@ namespace UnityEngine
             fourCornersArray[1] = new Vector3(r.xMin, r.yMax, 0f);
             fourCornersArray[2] = new Vector3(r.xMax, r.yMax, 0f);
             fourCornersArray[3] = new Vector3(r.xMax, r.yMin, 0f);
-        }
-
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            Vector2 parentSize = parentRef is RectTransform p ? new Vector2(p.rect.width, p.rect.height) : Vector2.zero;
-            Vector2 anchored = Vector2.Scale(parentSize, anchorMax - anchorMin);
-            sizeDelta = axis == Axis.Horizontal ? new Vector2(size - anchored.x, sizeDelta.y) : new Vector2(sizeDelta.x, size - anchored.y);
         }
 
         public enum Axis

@@ -21,16 +21,6 @@ namespace RoR2.Audio
     {
         private static NetworkSoundEventDef[] _defs = Array.Empty<NetworkSoundEventDef>();
 
-        /// <summary>The game fills the catalog from its content; the host side does it here.</summary>
-        public static void SetNetworkSoundEventDefs(NetworkSoundEventDef[] newDefs)
-        {
-            _defs = newDefs ?? Array.Empty<NetworkSoundEventDef>();
-            for (int i = 0; i < _defs.Length; i++)
-            {
-                _defs[i].index = (NetworkSoundEventIndex)i;
-            }
-        }
-
         public static NetworkSoundEventIndex FindNetworkSoundEventIndex(string eventName)
         {
             for (int i = 0; i < _defs.Length; i++)

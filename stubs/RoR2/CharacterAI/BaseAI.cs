@@ -34,8 +34,6 @@ namespace RoR2.CharacterAI
 
             public HealthComponent healthComponent => _gameObject ? _gameObject.GetComponent<HealthComponent>() : null;
 
-            public bool hasLoS => true;
-
             public void Reset()
             {
                 _gameObject = null;

@@ -24,14 +24,6 @@ namespace RoR2.Networking
             }
         }
 
-        /// <summary>Starts the local client (loopback) and runs OnStartClient with it.</summary>
-        public NetworkClient StartClient()
-        {
-            var newClient = new NetworkClient();
-            OnStartClient(newClient);
-            return newClient;
-        }
-
         public void OnStartClient(NetworkClient newClient) =>
             On.RoR2.Networking.NetworkManagerSystem.OnStartClient_Chain(OnStartClientOrig)(this, newClient);
 

@@ -29,9 +29,6 @@ namespace RoR2.Orbs
         /// <summary>Every orb added, in order.</summary>
         public IReadOnlyList<Orb> addedOrbs => _added;
 
-        /// <summary>Orbs still on their way.</summary>
-        public IReadOnlyList<Orb> travellingOrbs => _travelling;
-
         private void Awake()
         {
             if (!_instance)

@@ -25,9 +25,6 @@ namespace RoR2.Projectile
             }
         }
 
-        /// <summary>Every projectile fired, in order, as it reached the manager.</summary>
-        public IReadOnlyList<FireProjectileInfo> firedProjectiles => _fired;
-
         private void Awake()
         {
             if (!_instance)

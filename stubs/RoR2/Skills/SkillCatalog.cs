@@ -9,20 +9,5 @@ namespace RoR2.Skills
         private static SkillDef[] _skillDefs = Array.Empty<SkillDef>();
 
         public static IEnumerable<SkillDef> allSkillDefs => _skillDefs;
-
-        public static int skillCount => _skillDefs.Length;
-
-        /// <summary>The game fills the catalog from its content; the host side does it here.</summary>
-        public static void SetSkillDefs(SkillDef[] newSkillDefs)
-        {
-            _skillDefs = newSkillDefs ?? Array.Empty<SkillDef>();
-            for (int i = 0; i < _skillDefs.Length; i++)
-            {
-                _skillDefs[i].skillIndex = i;
-            }
-        }
-
-        public static SkillDef GetSkillDef(int skillDefIndex) =>
-            skillDefIndex >= 0 && skillDefIndex < _skillDefs.Length ? _skillDefs[skillDefIndex] : null;
     }
 }

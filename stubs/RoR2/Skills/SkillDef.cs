@@ -6,12 +6,9 @@ namespace RoR2.Skills
 {
     public class SkillDef : ScriptableObject
     {
-        public string skillName = "";
         public string skillNameToken = "";
-        public string skillDescriptionToken = "";
         public Sprite icon;
         public SerializableEntityStateType activationState;
-        public string activationStateMachineName = "Weapon";
         public float baseRechargeInterval = 1f;
         public int baseMaxStock = 1;
         public int rechargeStock = 1;

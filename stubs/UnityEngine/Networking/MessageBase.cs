@@ -20,8 +20,6 @@ namespace UnityEngine.Networking
         public short msgType;
         public NetworkConnection conn;
         public NetworkReader reader;
-        public int channelId;
-
         public TMsg ReadMessage<TMsg>() where TMsg : MessageBase, new()
         {
             var msg = new TMsg();

@@ -11,8 +11,6 @@ namespace UnityEngine.Networking
 
         public bool isServer => NetworkServer.active;
 
-        public bool isClient => NetworkClient.active;
-
         public bool hasAuthority => netIdentity && netIdentity.hasAuthority;
 
         public bool isLocalPlayer => netIdentity && netIdentity.isLocalPlayer;

@@ -43,27 +43,11 @@ namespace UnityEngine.Networking
 
         public byte ReadByte() => Take(1)[0];
 
-        public sbyte ReadSByte() => (sbyte)ReadByte();
-
-        public char ReadChar() => (char)ReadUInt16();
-
-        public bool ReadBoolean() => ReadByte() != 0;
-
-        public short ReadInt16() => BitConverter.ToInt16(Little(2), 0);
-
         public ushort ReadUInt16() => BitConverter.ToUInt16(Little(2), 0);
 
         public int ReadInt32() => BitConverter.ToInt32(Little(4), 0);
 
-        public uint ReadUInt32() => BitConverter.ToUInt32(Little(4), 0);
-
-        public long ReadInt64() => BitConverter.ToInt64(Little(8), 0);
-
-        public ulong ReadUInt64() => BitConverter.ToUInt64(Little(8), 0);
-
         public float ReadSingle() => BitConverter.ToSingle(Little(4), 0);
-
-        public double ReadDouble() => BitConverter.ToDouble(Little(8), 0);
 
         private byte[] Little(int count)
         {
@@ -81,8 +65,6 @@ namespace UnityEngine.Networking
             ushort length = ReadUInt16();
             return Encoding.UTF8.GetString(Take(length));
         }
-
-        public byte[] ReadBytes(int count) => Take(count);
 
         public uint ReadPackedUInt32()
         {
@@ -110,24 +92,7 @@ namespace UnityEngine.Networking
             return value;
         }
 
-        public Vector2 ReadVector2() => new Vector2(ReadSingle(), ReadSingle());
-
-        public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
-
-        public Quaternion ReadQuaternion() => new Quaternion(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
-
-        public Color ReadColor() => new Color(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
-
-        public Color32 ReadColor32() => new Color32(ReadByte(), ReadByte(), ReadByte(), ReadByte());
-
         public NetworkInstanceId ReadNetworkId() => new NetworkInstanceId(ReadPackedUInt32());
-
-        /// <summary>The live object whose NetworkIdentity has the written netId, or null.</summary>
-        public GameObject ReadGameObject()
-        {
-            NetworkInstanceId id = ReadNetworkId();
-            return id.IsEmpty() ? null : ClientScene.FindLocalObject(id);
-        }
 
         public T ReadMessage<T>() where T : MessageBase, new()
         {

@@ -23,8 +23,6 @@ namespace UnityEngine.Networking
             return _stream.ToArray();
         }
 
-        public byte[] AsArray() => ToArray();
-
         public void Write(byte value) => _writer.Write(value);
 
         public void Write(sbyte value) => _writer.Write(value);

@@ -25,17 +25,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
 
         public Exception OperationException { get; }
 
-        public bool IsDone => true;
-
-        /// <summary>The operation is already done, so a handler added here runs at once.</summary>
-        public event Action<AsyncOperationHandle<TObject>> Completed
-        {
-            add => value?.Invoke(this);
-            remove
-            {
-            }
-        }
-
         public TObject WaitForCompletion() => Result;
     }
 }

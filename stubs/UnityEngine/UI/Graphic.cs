@@ -19,7 +19,6 @@ namespace UnityEngine.UI
 
     public abstract class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
     }
 
     public class Image : MaskableGraphic
@@ -57,7 +56,5 @@ namespace UnityEngine.UI
         public FontStyle fontStyle { get; set; }
 
         public TextAnchor alignment { get; set; }
-
-        public bool supportRichText { get; set; } = true;
     }
 }

@@ -12,21 +12,6 @@ namespace RoR2.Scripts.GameBehaviors
         /// <summary>Items borrowed and not yet returned.</summary>
         public readonly Dictionary<ItemIndex, int> borrowedItemStacks = new Dictionary<ItemIndex, int>();
 
-        /// <summary>Moves up to count permanent copies from the lender to the borrower; returns how many moved.</summary>
-        public int BorrowItem(ItemIndex itemIndex, int count)
-        {
-            int n = lenderInventory ? Mathf.Min(count, lenderInventory.GetItemCountPermanent(itemIndex)) : 0;
-            if (n <= 0 || !borrowerInventory)
-            {
-                return 0;
-            }
-
-            lenderInventory.RemoveItemPermanent(itemIndex, n);
-            borrowerInventory.GiveItemPermanent(itemIndex, n);
-            borrowedItemStacks[itemIndex] = (borrowedItemStacks.TryGetValue(itemIndex, out int had) ? had : 0) + n;
-            return n;
-        }
-
         public void ReturnAllItemsToLender() =>
             On.RoR2.Scripts.GameBehaviors.ItemBorrowerController.ReturnAllItemsToLender_Chain(ReturnAllItemsToLenderOrig)(this);
 
