@@ -39,5 +39,15 @@ namespace RoR2
 
             return null;
         }
+
+        /// <summary>The game fills the catalog from its content; the host side does it here.</summary>
+        public static void SetEliteDefs(EliteDef[] newEliteDefs)
+        {
+            _eliteDefs = newEliteDefs ?? Array.Empty<EliteDef>();
+            for (int i = 0; i < _eliteDefs.Length; i++)
+            {
+                _eliteDefs[i].eliteIndex = (EliteIndex)i;
+            }
+        }
     }
 }

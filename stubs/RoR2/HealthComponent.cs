@@ -50,8 +50,6 @@ namespace RoR2
 
         public float fullBarrier => body ? body.maxBarrier : 0f;
 
-        public float fullCombinedHealth => fullHealth + fullShield;
-
         public float combinedHealth => health + shield + barrier;
 
         public bool alive => health > 0f;

@@ -41,8 +41,30 @@ namespace RoR2
         /// <summary>The master object of this player (set by the host side or the run).</summary>
         public GameObject masterObject;
 
-        /// <summary>The local player on this machine for this user; null for a remote player.</summary>
-        public LocalUser localUser;
+        private LocalUser _localUser;
+
+        /// <summary>
+        /// The local player on this machine for this user; null for a remote player. The host side sets
+        /// it on the machine the player sits at. In the one-process loopback that machine is the host's,
+        /// except while a remote player's client runs (NetworkServer inactive, ClientScene.readyConnection
+        /// that client's): there only the user of that connection is local. On the host, a user whose
+        /// connection leads to a remote client (any id but the host's own 0) is not local.
+        /// </summary>
+        public LocalUser localUser
+        {
+            get
+            {
+                NetworkConnection connection = connectionToClient;
+                NetworkConnection ready = ClientScene.readyConnection;
+                if (!NetworkServer.active && ready != null)
+                {
+                    return connection != null && connection.connectionId == ready.connectionId ? _localUser : null;
+                }
+
+                return connection == null || connection.connectionId == 0 ? _localUser : null;
+            }
+            set => _localUser = value;
+        }
 
         public CharacterMaster master
         {

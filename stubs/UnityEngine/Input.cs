@@ -59,8 +59,6 @@ namespace UnityEngine
 
         public Vector2 mousePosition { get; set; }
 
-        public KeyCode keyCode { get; set; }
-
         public int button { get; set; }
 
         public void Use() => type = EventType.Used;

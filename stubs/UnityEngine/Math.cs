@@ -448,20 +448,6 @@ namespace UnityEngine
         /// <summary>An int in [min, max), or min when max is not above it.</summary>
         public static int Range(int min, int max) => max > min ? _generator.Next(min, max) : min;
 
-        public static Vector3 insideUnitSphere
-        {
-            get
-            {
-                Vector3 v;
-                do
-                {
-                    v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f));
-                }
-                while (v.sqrMagnitude > 1f);
-                return v;
-            }
-        }
-
         public static Vector2 insideUnitCircle
         {
             get

@@ -250,11 +250,5 @@ namespace UnityEngine
             fourCornersArray[2] = new Vector3(r.xMax, r.yMax, 0f);
             fourCornersArray[3] = new Vector3(r.xMax, r.yMin, 0f);
         }
-
-        public enum Axis
-        {
-            Horizontal,
-            Vertical,
-        }
     }
 }
