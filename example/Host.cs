@@ -137,12 +137,13 @@ namespace GalvoLia.Example
             }
         }
 
-        /// <summary>An artifact by its cachedName, or by its name as shown ("Gravity" for "Artifact of Gravity").</summary>
+        /// <summary>An artifact by its cachedName, or by its name as shown ("Gravity" for "Artifact of Gravity", "Vendor" for "Artifact of the Vendor").</summary>
         public static ArtifactDef FindArtifact(string name)
         {
             return Enumerable.Range(0, ArtifactCatalog.artifactCount)
                 .Select(i => ArtifactCatalog.GetArtifactDef((ArtifactIndex)i))
-                .FirstOrDefault(def => def.cachedName == name || Language.GetString(def.nameToken) == "Artifact of " + name);
+                .FirstOrDefault(def => def.cachedName == name || Language.GetString(def.nameToken) == "Artifact of " + name
+                    || Language.GetString(def.nameToken) == "Artifact of the " + name);
         }
 
         private static CharacterMaster NewMaster(string name, GameObject bodyPrefab, TeamIndex team)
