@@ -51,7 +51,9 @@ namespace RoR2
                 position = self.transform.position,
                 rotation = Quaternion.identity,
             });
-            Destroy(self.gameObject);
+            // Unity destroys an object at the end of the frame, so the picker is still there for the
+            // rest of this call.
+            Destroy(self.gameObject, Time.deltaTime);
         }
 
         /// <summary>A correct guess puts the chest's pickup in the world; a wrong one gives nothing.</summary>

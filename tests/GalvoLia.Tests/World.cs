@@ -1,9 +1,12 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
-using BepInEx.Configuration;
 using GalvoLia.Example;
+using RiskOfOptions;
+using RiskOfOptions.Options;
 using RoR2;
 using Xunit;
 
@@ -31,6 +34,7 @@ namespace GalvoLia.Tests
         protected World()
         {
             System.Console.SetOut(Console);
+            ForgetPool();
             Plugin = Host.LoadPlugin(ConfigFolder);
             Host.BuildCatalogs(Items);
         }
@@ -46,16 +50,36 @@ namespace GalvoLia.Tests
             Run run = Host.StartRun(new[] { ArtifactRegistry.Artifacts, def });
             // The pool takes the catalog's artifacts in the plug-in's Update.
             Host.Step(1);
-            var pool = (Dictionary<string, ConfigEntry<bool>>)typeof(ArtifactsArtifact)
-                .GetField("Pool", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            foreach (KeyValuePair<string, ConfigEntry<bool>> entry in pool)
-            {
-                entry.Value.Value = entry.Key == def.cachedName;
-            }
-
+            OnlyInPool(def);
             Host.BeginStage();
             Assert.Equal(2, ArtifactRegistry.GetEffectLevel(def));
             return run;
+        }
+
+        /// <summary>The Artifact of Artifacts' pool boxes in the settings menu.</summary>
+        protected static IEnumerable<CheckBoxOption> PoolBoxes =>
+            ModSettingsManager.OptionCollection[GalvoLiaPlugin.PluginGUID].GetCategory("Artifacts").Options.Cast<CheckBoxOption>();
+
+        /// <summary>Ticks def alone among the pool boxes.</summary>
+        protected static void OnlyInPool(ArtifactDef def)
+        {
+            foreach (CheckBoxOption box in PoolBoxes)
+            {
+                box.SetValue(box.GetConfigEntry().Definition.Key == def.cachedName);
+            }
+        }
+
+        /// <summary>
+        /// The Artifact of Artifacts' pool is static in the plug-in, filled once per process as the game
+        /// builds its catalog, and outlives the plug-in's OnDestroy; each test is a fresh game, so it
+        /// starts empty.
+        /// </summary>
+        private static void ForgetPool()
+        {
+            FieldInfo Field(string name) => typeof(ArtifactsArtifact).GetField(name, BindingFlags.NonPublic | BindingFlags.Static);
+            ((IDictionary)Field("Pool").GetValue(null)).Clear();
+            ((HashSet<string>)Field("OptionNames").GetValue(null)).Clear();
+            Field("_seenCatalogCount").SetValue(null, -1);
         }
 
         public void Dispose()

@@ -67,7 +67,8 @@ namespace RoR2.Artifacts
                 return;
             }
 
-            if (!Util.CheckRoll(baseDropChancePercent, damageReport.attackerMaster))
+            // The drop chance is rolled without the killer's luck.
+            if (!Util.CheckRoll(baseDropChancePercent, 0f, null))
             {
                 return;
             }
