@@ -17,11 +17,6 @@ namespace RoR2
         public bool isDelusionChoice;
         public bool isRebirthChoice;
 
-        public void SetOptionsServer(Option[] newOptions)
-        {
-            options = newOptions ?? Array.Empty<Option>();
-        }
-
         public void HandlePickupSelected(int choiceIndex) =>
             On.RoR2.PickupPickerController.HandlePickupSelected_Chain(HandlePickupSelectedOrig)(this, choiceIndex);
 
