@@ -102,39 +102,36 @@ namespace RoR2
             On.RoR2.Chat.AddPickupMessage_CharacterBody_string_Color32_uint_Chain(AddPickupMessageOrig)(body, pickupToken, pickupColor, pickupQuantity);
 
         private static void AddPickupMessageOrig(CharacterBody body, string pickupToken, Color32 pickupColor, uint pickupQuantity) =>
-            AddMessage(new PlayerPickupChatMessage
-            {
-                subjectAsCharacterBody = body ? body.gameObject : null,
-                pickupToken = pickupToken,
-                pickupColor = pickupColor,
-                pickupQuantity = pickupQuantity,
-            });
+            AddMessage(PickupMessage(body, pickupToken, pickupColor, pickupQuantity));
 
         public static void AddPickupMessage(CharacterBody body, string pickupToken, Color32 pickupColor, uint pickupQuantity, bool isTemporary) =>
             On.RoR2.Chat.AddPickupMessage_CharacterBody_string_Color32_uint_bool_Chain(AddPickupMessageTemporaryOrig)(body, pickupToken, pickupColor, pickupQuantity, isTemporary);
 
-        private static void AddPickupMessageTemporaryOrig(CharacterBody body, string pickupToken, Color32 pickupColor, uint pickupQuantity, bool isTemporary) =>
-            AddMessage(new PlayerPickupChatMessage
-            {
-                subjectAsCharacterBody = body ? body.gameObject : null,
-                pickupToken = pickupToken,
-                pickupColor = pickupColor,
-                pickupQuantity = pickupQuantity,
-                isTemporary = isTemporary,
-            });
+        private static void AddPickupMessageTemporaryOrig(CharacterBody body, string pickupToken, Color32 pickupColor, uint pickupQuantity, bool isTemporary)
+        {
+            PlayerPickupChatMessage message = PickupMessage(body, pickupToken, pickupColor, pickupQuantity);
+            message.isTemporary = isTemporary;
+            AddMessage(message);
+        }
 
         public static void AddPickupMessage(CharacterBody body, string pickupToken, Color32 pickupColor, uint pickupQuantity, string pickupFormat) =>
             On.RoR2.Chat.AddPickupMessage_CharacterBody_string_Color32_uint_string_Chain(AddPickupMessageFormattedOrig)(body, pickupToken, pickupColor, pickupQuantity, pickupFormat);
 
-        private static void AddPickupMessageFormattedOrig(CharacterBody body, string pickupToken, Color32 pickupColor, uint pickupQuantity, string pickupFormat) =>
-            AddMessage(new PlayerPickupChatMessage
+        private static void AddPickupMessageFormattedOrig(CharacterBody body, string pickupToken, Color32 pickupColor, uint pickupQuantity, string pickupFormat)
+        {
+            PlayerPickupChatMessage message = PickupMessage(body, pickupToken, pickupColor, pickupQuantity);
+            message.pickupFormat = pickupFormat;
+            AddMessage(message);
+        }
+
+        private static PlayerPickupChatMessage PickupMessage(CharacterBody body, string pickupToken, Color32 pickupColor, uint pickupQuantity) =>
+            new PlayerPickupChatMessage
             {
                 subjectAsCharacterBody = body ? body.gameObject : null,
                 pickupToken = pickupToken,
                 pickupColor = pickupColor,
                 pickupQuantity = pickupQuantity,
-                pickupFormat = pickupFormat,
-            });
+            };
     }
 }
 

@@ -1,21 +1,8 @@
-// Stand-in for the game's console variables (namespace RoR2.ConVar): a named value settable from text.
+// Stand-in for the game's console variables: the plug-in imports the namespace RoR2.ConVar and uses
+// nothing in it, so it holds only the base type.
 namespace RoR2.ConVar
 {
     public abstract class BaseConVar
     {
-        protected BaseConVar(string name, string defaultValue, string helpText)
-        {
-            this.name = name;
-            this.defaultValue = defaultValue;
-            this.helpText = helpText;
-        }
-
-        public string name { get; }
-
-        public string defaultValue { get; }
-
-        public string helpText { get; }
-
-        public abstract string GetString();
     }
 }

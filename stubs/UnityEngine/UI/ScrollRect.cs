@@ -83,10 +83,6 @@ namespace UnityEngine.UI
         }
     }
 
-    public class Mask : UIBehaviour
-    {
-    }
-
     [RequireComponent(typeof(RectTransform))]
     public class RectMask2D : UIBehaviour
     {
