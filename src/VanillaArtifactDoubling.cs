@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 using BepInEx;
 using RoR2;
@@ -18,6 +19,8 @@ namespace GalvoLia
         private static int _sacrificeScale;
         private static int _sacrificeDepth;
         private static GameObject _mountainPrefab;
+        // Honor's multiplier per amped elite body, applied after every stats rebuild.
+        private static readonly Dictionary<int, float> HonorBonusByBodyId = new Dictionary<int, float>();
 
         public static void Hooks()
         {
@@ -84,6 +87,7 @@ namespace GalvoLia
             SceneDirector.onPostPopulateSceneServer -= OnScenePopulated;
             // Restore the vanilla swarm count.
             SetSwarmsCount(2);
+            HonorBonusByBodyId.Clear();
         }
 
         // Setting changes push straight through.
@@ -130,8 +134,14 @@ namespace GalvoLia
         private static void OnRecalculateStats(On.RoR2.CharacterBody.orig_RecalculateStats orig, CharacterBody self)
         {
             orig(self);
-            // orig runs first so the scaling applies to freshly computed stats. Only player bodies
-            // are affected.
+            // orig runs first so the scaling applies to freshly computed stats.
+            if (self && HonorBonusByBodyId.TryGetValue(self.GetInstanceID(), out float bonus))
+            {
+                self.maxHealth *= bonus;
+                self.maxShield *= bonus;
+                self.damage *= bonus;
+            }
+            // Only player bodies get Glass.
             if (!self || !IsDoubled(RoR2Content.Artifacts.Glass) || !self.teamComponent || self.teamComponent.teamIndex != TeamIndex.Player)
             {
                 return;
@@ -538,12 +548,9 @@ namespace GalvoLia
             {
                 return;
             }
-            body.MarkAllStatsDirty();
-            // +25% per effect level
-            float bonus = 1f + 0.5f * (Scale(RoR2Content.Artifacts.EliteOnly) / 2f);
-            body.maxHealth *= bonus;
-            body.maxShield *= bonus;
-            body.damage *= bonus;
+            // +25% per effect level, kept through every later stats rebuild.
+            HonorBonusByBodyId[body.GetInstanceID()] = 1f + 0.5f * (Scale(RoR2Content.Artifacts.EliteOnly) / 2f);
+            body.RecalculateStats();
             if (body.healthComponent)
             {
                 // Health is capped at the larger of full health or the new maximum, whichever is

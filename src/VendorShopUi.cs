@@ -3,6 +3,7 @@ using RoR2;
 using RoR2.UI;
 using TMPro;
 using UnityEngine;
+using UnityEngine.Networking;
 using UnityEngine.UI;
 
 namespace GalvoLia
@@ -100,7 +101,13 @@ namespace GalvoLia
 
         private static void Buy(PickupIndex pickup)
         {
-            SetStatus(VendorArtifact.Purchase(pickup));
+            string status = VendorArtifact.Purchase(pickup);
+            // A client only sends the request; the host's answer (OnResultMessage) sets its status.
+            if (NetworkServer.active)
+            {
+                SetStatus(status);
+            }
+
             Refresh();
         }
 

@@ -222,7 +222,9 @@ namespace GalvoLia.Tests
                     Summon(_lemurian, TeamIndex.Monster).GetBody().healthComponent.Suicide();
                     return new float[] { Count<CharacterMaster>(m => m.name.StartsWith("Wisp")) - wisps };
                 case "EliteOnly":
-                    return new[] { Spawn(_elite).GetComponent<CharacterMaster>().GetBody().maxHealth };
+                    CharacterBody elite = Spawn(_elite).GetComponent<CharacterMaster>().GetBody();
+                    Host.Step(3);
+                    return new[] { elite.maxHealth };
                 case "Command":
                 case "Delusion":
                     int pickups = Count<GenericPickupController>() + Count<PickupDropletController>();

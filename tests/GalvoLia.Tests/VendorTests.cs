@@ -105,17 +105,26 @@ namespace GalvoLia.Tests
             GameObject panel = Panel();
             Assert.Same(Hud(bob).mainContainer.transform, panel.transform.parent);
 
-            // The click happens on Bob's machine, where no server runs.
-            NetworkServer.active = false;
-            ClientScene.readyConnection = bobClient.connection;
-            Click(Rows()[1]);
-            NetworkServer.active = true;
-            ClientScene.readyConnection = null;
+            ClickOn(bobClient, Rows()[1]);
 
             Assert.Equal(1, bob.inventory.GetItemCountPermanent(Syringe));
             Assert.Equal(5u, bob.money);
             Assert.Equal("Purchased.", Status());
             Assert.Equal("ITEM_SYRINGE_NAME $70", Text(Rows()[1]));
+
+            ClickOn(bobClient, Rows()[1]);
+            Assert.Equal("Not enough gold.", Status());
+            Assert.Equal(1, bob.inventory.GetItemCountPermanent(Syringe));
+        }
+
+        /// <summary>A click on the client's machine, where no server runs.</summary>
+        private static void ClickOn(NetworkClient client, GameObject target)
+        {
+            NetworkServer.active = false;
+            ClientScene.readyConnection = client.connection;
+            Click(target);
+            NetworkServer.active = true;
+            ClientScene.readyConnection = null;
         }
 
         [Fact]
