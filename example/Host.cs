@@ -1,12 +1,15 @@
 // The loader's and the game's part around the plug-in, as the example and the tests use it: it
-// loads GalvoLiaPlugin the way BepInEx does, builds the game's catalogs from a few defs, starts a
-// run with chosen artifacts, adds players, begins stages and steps frames.
+// loads GalvoLiaPlugin the way BepInEx does (the sound engine already up), builds the game's
+// catalogs from a few defs, starts a run with chosen artifacts, adds players and enemies, loads
+// stage scenes and steps frames.
 using System.Collections.Generic;
 using System.Linq;
 using BepInEx;
 using RoR2;
+using RoR2.Audio;
 using UnityEngine;
 using UnityEngine.Networking;
+using UnityEngine.SceneManagement;
 
 namespace GalvoLia.Example
 {
@@ -15,12 +18,15 @@ namespace GalvoLia.Example
         private static GameObject _pluginObject;
         private static GameObject _playerBodyPrefab;
         private static GameObject _enemyBodyPrefab;
+        private static GameObject _enemyMasterPrefab;
         private static int _stage;
 
         /// <summary>The loader's part: the config folder, then the plug-in on a GameObject (Awake).</summary>
         public static GalvoLiaPlugin LoadPlugin(string configFolder)
         {
             Paths.ConfigPath = configFolder;
+            // The game starts the sound engine before any plug-in loads.
+            AkSoundEngine.Init();
             _pluginObject = new GameObject("BepInEx_Manager");
             return _pluginObject.AddComponent<GalvoLiaPlugin>();
         }
@@ -44,19 +50,41 @@ namespace GalvoLia.Example
         {
             RoR2Content.Artifacts.Command, RoR2Content.Artifacts.Bomb, RoR2Content.Artifacts.Glass,
             RoR2Content.Artifacts.Sacrifice, RoR2Content.Artifacts.Swarms, RoR2Content.Artifacts.Enigma,
+            RoR2Content.Artifacts.EliteOnly, RoR2Content.Artifacts.WeakAssKnees, RoR2Content.Artifacts.WispOnDeath,
+            RoR2Content.Artifacts.ShadowClone, RoR2Content.Artifacts.MonsterTeamGainsItems, RoR2Content.Artifacts.FriendlyFire,
             DLC2Content.Artifacts.Delusion, DLC2Content.Artifacts.Prestige,
         };
 
-        /// <summary>The game's part at start: every catalog is filled through its (hooked) setter.</summary>
+        /// <summary>
+        /// The game's part at start: every catalog is filled through its (hooked) setter: the
+        /// artifacts, the buffs (three debuffs, and the bleeding and burning DoT buffs), the items, a
+        /// player body (with an interactor) and an enemy body (with kill gold) and master, and the
+        /// lightning strike sound.
+        /// </summary>
         public static void BuildCatalogs(params ItemDef[] items)
         {
             ArtifactCatalog.SetArtifactDefs(VanillaArtifacts);
-            BuffCatalog.SetBuffDefs(new[] { RoR2Content.Buffs.Slow60, RoR2Content.Buffs.Nullified, RoR2Content.Buffs.HealingDisabled });
+            BuffDef[] buffs = { RoR2Content.Buffs.Slow60, RoR2Content.Buffs.Nullified, RoR2Content.Buffs.HealingDisabled, DotBuff("bdBleeding"), DotBuff("bdOnFire") };
+            foreach (BuffDef buff in buffs)
+            {
+                buff.isDebuff = true;
+            }
+
+            DotController.GetDotDef(DotController.DotIndex.Bleed).associatedBuff = buffs[3];
+            DotController.GetDotDef(DotController.DotIndex.Burn).associatedBuff = buffs[4];
+            BuffCatalog.SetBuffDefs(buffs);
             ItemCatalog.SetItemDefs(items);
             EquipmentCatalog.SetEquipmentDefs(new EquipmentDef[0]);
             _playerBodyPrefab = BodyPrefab("CommandoBody", 110f);
+            _playerBodyPrefab.AddComponent<Interactor>();
             _enemyBodyPrefab = BodyPrefab("LemurianBody", 80f);
+            _enemyBodyPrefab.AddComponent<DeathRewards>().goldReward = 20;
             BodyCatalog.SetBodyPrefabs(new[] { _playerBodyPrefab, _enemyBodyPrefab });
+            _enemyMasterPrefab = MasterPrefab("LemurianMaster", _enemyBodyPrefab, TeamIndex.Monster);
+            MasterCatalog.SetEntries(new[] { _enemyMasterPrefab });
+            NetworkSoundEventDef strike = ScriptableObject.CreateInstance<NetworkSoundEventDef>();
+            strike.eventName = "Play_item_use_lighningArm";
+            NetworkSoundEventCatalog.SetNetworkSoundEventDefs(new[] { strike });
         }
 
         /// <summary>An item def as the game's content would hold it.</summary>
@@ -91,22 +119,25 @@ namespace GalvoLia.Example
             NetworkUser user = userObject.AddComponent<NetworkUser>();
             user.userName = name;
             user.localUser = new LocalUser();
-            CharacterMaster master = NewMaster(name + "Master", _playerBodyPrefab, TeamIndex.Player);
+            GameObject masterObject = MasterPrefab(name + "Master", _playerBodyPrefab, TeamIndex.Player);
+            masterObject.SetActive(true);
+            CharacterMaster master = masterObject.GetComponent<CharacterMaster>();
             master.gameObject.AddComponent<PlayerCharacterMasterController>().networkUserObject = userObject;
             user.masterObject = master.gameObject;
             master.SpawnBody(Vector3.zero, Quaternion.identity);
             return master;
         }
 
-        /// <summary>A monster with its own master and body at the given place.</summary>
+        /// <summary>A monster summoned from the catalog's master, its body at the given place.</summary>
         public static CharacterMaster AddEnemy(Vector3 position)
         {
-            CharacterMaster master = NewMaster("LemurianMaster", _enemyBodyPrefab, TeamIndex.Monster);
-            master.SpawnBody(position, Quaternion.identity);
-            return master;
+            return new MasterSummon { masterPrefab = _enemyMasterPrefab, position = position, teamIndexOverride = TeamIndex.Monster }.Perform();
         }
 
-        /// <summary>The game loads a stage scene: the run advances past the first, and the stage starts.</summary>
+        /// <summary>
+        /// The game loads a stage scene: the run advances past the first; the previous stage's
+        /// monsters go with their scene and each living player's body is spawned anew; the stage starts.
+        /// </summary>
         public static Stage BeginStage()
         {
             SceneDef scene = ScriptableObject.CreateInstance<SceneDef>();
@@ -119,6 +150,19 @@ namespace GalvoLia.Example
 
             _stage++;
             Object.Destroy(Stage.instance ? Stage.instance.gameObject : null);
+            CharacterMaster[] masters = _stage > 1 ? Object.FindObjectsOfType<CharacterMaster>() : new CharacterMaster[0];
+            foreach (CharacterMaster master in masters.Where(m => m.teamIndex != TeamIndex.Player))
+            {
+                Object.Destroy(master.GetBodyObject());
+                Object.Destroy(master.gameObject);
+            }
+
+            SceneManager.LoadScene(scene.cachedName);
+            foreach (CharacterMaster master in masters.Where(m => m.playerCharacterMasterController && m.GetBody() && m.GetBody().healthComponent.alive))
+            {
+                master.Respawn(Vector3.zero, Quaternion.identity);
+            }
+
             GameObject sceneObject = new GameObject("SceneInfo");
             sceneObject.AddComponent<SceneInfo>().sceneDef = scene;
             Stage stage = sceneObject.AddComponent<Stage>();
@@ -146,14 +190,26 @@ namespace GalvoLia.Example
                     || Language.GetString(def.nameToken) == "Artifact of the " + name);
         }
 
-        private static CharacterMaster NewMaster(string name, GameObject bodyPrefab, TeamIndex team)
+        /// <summary>A master on its team, inactive as a prefab is.</summary>
+        private static GameObject MasterPrefab(string name, GameObject bodyPrefab, TeamIndex team)
         {
             GameObject masterObject = new GameObject(name);
+            masterObject.SetActive(false);
             masterObject.AddComponent<Inventory>();
             CharacterMaster master = masterObject.AddComponent<CharacterMaster>();
             master.bodyPrefab = bodyPrefab;
             master.teamIndex = team;
-            return master;
+            return masterObject;
+        }
+
+        /// <summary>A damage-over-time buff: it stacks.</summary>
+        private static BuffDef DotBuff(string name)
+        {
+            BuffDef buff = ScriptableObject.CreateInstance<BuffDef>();
+            buff.name = name;
+            buff.isDOT = true;
+            buff.canStack = true;
+            return buff;
         }
 
         private static GameObject BodyPrefab(string name, float health)
@@ -167,7 +223,9 @@ namespace GalvoLia.Example
             prefab.AddComponent<TeamComponent>();
             prefab.AddComponent<InputBankTest>();
             GameObject hurtBox = new GameObject("HurtBox");
+            hurtBox.layer = LayerIndex.entityPrecise.intVal;
             hurtBox.transform.SetParent(prefab.transform, false);
+            hurtBox.AddComponent<SphereCollider>();
             hurtBox.AddComponent<HurtBox>();
             return prefab;
         }

@@ -1,5 +1,6 @@
-// Stand-in for the game's boss group: when its combat squad is defeated on the server it drops
-// its rewards (hooked DropRewards): one droplet per player per reward, in a ring above dropPosition.
+// Stand-in for the game's boss group: a member added to its combat squad is marked a boss; when the
+// squad is defeated on the server it drops its rewards (hooked DropRewards): one droplet per player
+// per reward, in a ring above dropPosition.
 using UnityEngine;
 using UnityEngine.Networking;
 
@@ -26,6 +27,7 @@ namespace RoR2
                 combatSquad = GetComponent<CombatSquad>() ?? gameObject.AddComponent<CombatSquad>();
             }
 
+            combatSquad.onMemberAddedServer += OnMemberAddedServer;
             combatSquad.onDefeatedServer += OnDefeatedServer;
         }
 
@@ -33,8 +35,14 @@ namespace RoR2
         {
             if (combatSquad)
             {
+                combatSquad.onMemberAddedServer -= OnMemberAddedServer;
                 combatSquad.onDefeatedServer -= OnDefeatedServer;
             }
+        }
+
+        private static void OnMemberAddedServer(CharacterMaster member)
+        {
+            member.isBoss = true;
         }
 
         private void OnDefeatedServer()

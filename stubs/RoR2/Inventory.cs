@@ -52,7 +52,7 @@ namespace RoR2
         private ItemCollection effectiveItemStacks = new ItemCollection();
 
         /// <summary>Temporary items, one entry per item, with the time (Time.time) each runs out.</summary>
-        private readonly List<(ItemIndex item, float expires)> _tempExpiry = new List<(ItemIndex, float)>();
+        private List<(ItemIndex item, float expires)> _tempExpiry = new List<(ItemIndex, float)>();
 
         private EquipmentState[] _equipmentSlots = Array.Empty<EquipmentState>();
 
@@ -64,6 +64,24 @@ namespace RoR2
         public static event Action<Inventory> onInventoryChangedGlobal;
 
         public event Action onEquipmentChanged;
+
+        private void Awake()
+        {
+            // Collections are made here so a clone of a prefab never shares them with the prefab.
+            NewItemStacks();
+            _tempExpiry = new List<(ItemIndex, float)>();
+            itemAcquisitionOrder = new List<ItemIndex>();
+        }
+
+        private void NewItemStacks()
+        {
+            permanentItemStacks = new ItemCollection();
+            tempItemStacks = new ItemCollection();
+            rentedItemStacks = new ItemCollection();
+            channeledItemStacks = new ItemCollection();
+            totalItemStacks = new ItemCollection();
+            effectiveItemStacks = new ItemCollection();
+        }
 
         // ----- items: giving -----
 
@@ -146,12 +164,7 @@ namespace RoR2
                 return;
             }
 
-            permanentItemStacks = new ItemCollection();
-            tempItemStacks = new ItemCollection();
-            rentedItemStacks = new ItemCollection();
-            channeledItemStacks = new ItemCollection();
-            totalItemStacks = new ItemCollection();
-            effectiveItemStacks = new ItemCollection();
+            NewItemStacks();
             _tempExpiry.Clear();
             itemAcquisitionOrder.Clear();
             foreach (ItemIndex item in other.itemAcquisitionOrder)

@@ -101,9 +101,14 @@ namespace UnityEngine
             Event.current = null;
         }
 
-        /// <summary>One physics step of Time.fixedDeltaTime: FixedUpdate on every live behaviour.</summary>
+        /// <summary>One physics step of Time.fixedDeltaTime: FixedUpdate on every live behaviour; none while Time.timeScale is 0.</summary>
         public static void FixedStep()
         {
+            if (Time.timeScale == 0f)
+            {
+                return;
+            }
+
             Time.AdvanceFixed();
             List<Behaviour> live = Live();
             StartPending(live);

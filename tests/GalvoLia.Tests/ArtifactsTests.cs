@@ -57,13 +57,15 @@ namespace GalvoLia.Tests
         [Fact]
         public void PoolBoxesFollowTheCatalogAndAnEmptyPoolRollsNothing()
         {
+            // A game whose catalog gets Soul only later.
+            ArtifactCatalog.SetArtifactDefs(Host.VanillaArtifacts.Where(def => def != RoR2Content.Artifacts.WispOnDeath).ToArray());
             Host.StartRun(new[] { ArtifactRegistry.Artifacts });
             Host.Step(1);
             Assert.True(PoolBoxes.Single(box => box.Name == "Artifact of Glass").Value);
             Assert.True(PoolBoxes.Single(box => box.Name == "Artifact of Tribute").Value);
             Assert.False(PoolBoxes.Single(box => box.Name == "Artifact of Transposition").Value);
             Assert.DoesNotContain(PoolBoxes, box => box.Name == "Artifact of Soul");
-            ArtifactCatalog.SetArtifactDefs(Host.VanillaArtifacts.Append(RoR2Content.Artifacts.WispOnDeath).ToArray());
+            ArtifactCatalog.SetArtifactDefs(Host.VanillaArtifacts);
             Host.Step(1);
             Assert.Same(Plugin.Config, PoolBoxes.Single(box => box.Name == "Artifact of Soul").GetConfigEntry().ConfigFile);
 
@@ -153,21 +155,20 @@ namespace GalvoLia.Tests
         }
 
         /// <summary>
-        /// The game's full vanilla catalog, monsters (a Lemurian, an elite, the Soul wisp), the Shrine of
-        /// the Mountain prefab, a teleporter, and a run with every doublable vanilla artifact and the
-        /// Artifact of Artifacts selected and one player.
+        /// Monsters (the host's Lemurian, an elite, the Soul wisp), the Shrine of the Mountain prefab, a
+        /// teleporter, and a run with every doublable vanilla artifact and the Artifact of Artifacts
+        /// selected and one player.
         /// </summary>
         private void StartVanillaRun()
         {
-            ArtifactCatalog.SetArtifactDefs(Vanilla.Select(v => v.Def).Union(Host.VanillaArtifacts).ToArray());
             BuffDef aspect = ScriptableObject.CreateInstance<BuffDef>();
             aspect.isElite = true;
             BuffCatalog.SetBuffDefs(new[] { aspect });
-            _lemurian = MasterPrefab("Lemurian", null);
+            _lemurian = MasterCatalog.FindMasterPrefab("LemurianMaster");
             _elite = MasterPrefab("EliteLemurian", aspect);
             _wisp = MasterPrefab("Wisp", null);
             BodyCatalog.SetBodyPrefabs(new[] { BodyCatalog.GetBodyPrefab(0), BodyCatalog.GetBodyPrefab((BodyIndex)1) }
-                .Concat(new[] { _lemurian, _elite, _wisp }.Select(m => m.GetComponent<CharacterMaster>().bodyPrefab)).ToArray());
+                .Concat(new[] { _elite, _wisp }.Select(m => m.GetComponent<CharacterMaster>().bodyPrefab)).ToArray());
             MasterCatalog.SetEntries(new[] { _lemurian, _elite, _wisp });
             GlobalEventManager.CommonAssets.wispSoulMasterPrefabMasterComponent = _wisp.GetComponent<CharacterMaster>();
             GameObject shrine = new GameObject("ShrineBoss");

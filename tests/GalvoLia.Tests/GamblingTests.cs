@@ -231,14 +231,7 @@ namespace GalvoLia.Tests
         {
             Host.StartRun(artifacts);
             Host.BeginStage();
-            return Player("Ann");
-        }
-
-        private static CharacterMaster Player(string name)
-        {
-            CharacterMaster player = Host.AddPlayer(name);
-            player.GetBody().gameObject.AddComponent<Interactor>();
-            return player;
+            return Host.AddPlayer("Ann");
         }
 
         /// <summary>
@@ -247,7 +240,7 @@ namespace GalvoLia.Tests
         /// </summary>
         private static NetworkClient RemotePlayer(string name, int connectionId, out CharacterMaster player)
         {
-            player = Player(name);
+            player = Host.AddPlayer(name);
             NetworkConnection connection = new NetworkConnection { connectionId = connectionId };
             NetworkUser user = player.playerCharacterMasterController.networkUser;
             user.localUser = null;
@@ -276,11 +269,8 @@ namespace GalvoLia.Tests
         /// <summary>A monster the director spawns from a card.</summary>
         private static CharacterMaster SpawnMonster()
         {
-            GameObject prefab = new GameObject("LemurianMaster");
-            prefab.AddComponent<Inventory>();
-            prefab.AddComponent<CharacterMaster>().teamIndex = TeamIndex.Monster;
-            SpawnCard card = ScriptableObject.CreateInstance<SpawnCard>();
-            card.prefab = prefab;
+            SpawnCard card = ScriptableObject.CreateInstance<CharacterSpawnCard>();
+            card.prefab = MasterCatalog.FindMasterPrefab("LemurianMaster");
             return card.DoSpawn(Vector3.zero, Quaternion.identity, null).spawnedInstance.GetComponent<CharacterMaster>();
         }
 

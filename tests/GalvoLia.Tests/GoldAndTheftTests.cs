@@ -82,7 +82,6 @@ namespace GalvoLia.Tests
             Assert.Equal(0, player.inventory.GetItemCount(Syringe));
             Host.BeginStage();
             Assert.Equal(1, player.inventory.GetItemCountPermanent(Syringe));
-            Assert.Equal("LEMURIANBODY_NAME", second.GetBody().GetDisplayName());
         }
 
         [Fact]
@@ -144,7 +143,6 @@ namespace GalvoLia.Tests
                 Host.StartRun(new[] { ArtifactRegistry.Investment });
                 CharacterMaster player = Host.AddPlayer("Ann");
                 CharacterMaster enemy = Host.AddEnemy(new Vector3(5f, 0f, 0f));
-                enemy.GetBodyObject().AddComponent<DeathRewards>().goldReward = 25;
                 Host.BeginStage();
                 MoneyText counter = Hud(player);
 

@@ -171,7 +171,7 @@ namespace GalvoLia.Tests
         }
 
         [Fact]
-        public void AfflictionSpreadsBuffsToPlayersInRangeOnly()
+        public void AfflictionSpreadsBuffsAndDotsToPlayersInRangeOnly()
         {
             Host.StartRun(new[] { ArtifactRegistry.Affliction });
             CharacterBody ann = Host.AddPlayer("Ann").GetBody();
@@ -179,11 +179,17 @@ namespace GalvoLia.Tests
             CharacterBody far = Host.AddPlayer("Cy").GetBody();
             near.transform.position = new Vector3(4f, 0f, 0f);
             far.transform.position = new Vector3(0f, 0f, 6f);
+            CharacterMaster enemy = Host.AddEnemy(new Vector3(50f, 0f, 0f));
             Host.BeginStage();
 
             ann.AddTimedBuff(RoR2Content.Buffs.Slow60, 5f);
             ann.AddBuff(RoR2Content.Buffs.Nullified);
+            DotController.InflictDot(ann.gameObject, enemy.GetBodyObject(), ann.mainHurtBox, default, DotController.DotIndex.Bleed, 3f);
             Host.Step(15);
+
+            BuffDef bleeding = DotController.GetDotDef(DotController.DotIndex.Bleed).associatedBuff;
+            Assert.Equal(1, near.GetBuffCount(bleeding));
+            Assert.Equal(0, far.GetBuffCount(bleeding));
 
             Assert.Equal(1, near.GetBuffCount(RoR2Content.Buffs.Slow60));
             Assert.True(near.GetTimedBuffTotalDurationForIndex(RoR2Content.Buffs.Slow60.buffIndex, out float left) && left > 4.5f);

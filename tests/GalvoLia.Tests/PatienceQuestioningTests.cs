@@ -35,7 +35,6 @@ namespace GalvoLia.Tests
         [Fact]
         public void RedLightStrikesAPlayerWhoMovesAfterTheGrace()
         {
-            AkSoundEngine.Init();
             StartPatience();
             StepUntilRed();
             Assert.Contains("Play_PellelixPatienceLightOn", AkSoundEngine.PostedEvents.Select(e => e.eventName));
@@ -49,6 +48,7 @@ namespace GalvoLia.Tests
             float maxHealth = _body.maxHealth;
             Host.Step(40);
             Assert.Equal(maxHealth * 0.35f, Assert.IsType<LightningOrb>(OrbManager.instance.addedOrbs.Single()).damageValue, 3);
+            Assert.Contains("Play_item_use_lighningArm", AkSoundEngine.PostedEvents.Select(e => e.eventName));
             _body.inputBank.moveVector = Vector3.zero;
             Host.Step(30);
             // The body regenerates a little after the hit.
@@ -62,6 +62,7 @@ namespace GalvoLia.Tests
         [Fact]
         public void NoCueBeforeTheSoundEngineIsUp()
         {
+            AkSoundEngine.Term();
             StartPatience();
             StepUntilRed();
             Assert.Contains("Red light.", Chat.readOnlyLog);

@@ -61,11 +61,11 @@ namespace GalvoLia.Tests
                 AngelDevilArtifact.AngelBuff, AngelDevilArtifact.DevilBuff, AngelDevilArtifact.SkillBuff,
             };
 
-            Assert.Equal(8, BuffCatalog.buffCount);
+            Assert.Equal(10, BuffCatalog.buffCount);
             for (int i = 0; i < own.Length; i++)
             {
-                Assert.Same(own[i], BuffCatalog.GetBuffDef((BuffIndex)(3 + i)));
-                Assert.Equal((BuffIndex)(3 + i), own[i].buffIndex);
+                Assert.Same(own[i], BuffCatalog.GetBuffDef((BuffIndex)(5 + i)));
+                Assert.Equal((BuffIndex)(5 + i), own[i].buffIndex);
             }
         }
 

@@ -194,7 +194,6 @@ namespace GalvoLia.Tests
         private static CharacterMaster Player(string name)
         {
             CharacterMaster player = Host.AddPlayer(name);
-            player.GetBody().gameObject.AddComponent<Interactor>();
             NetworkUser user = player.playerCharacterMasterController.networkUser;
             CameraRigController rig = new GameObject(name + "CameraRig").AddComponent<CameraRigController>();
             rig.viewer = user;

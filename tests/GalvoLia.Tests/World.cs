@@ -80,6 +80,9 @@ namespace GalvoLia.Tests
             ((IDictionary)Field("Pool").GetValue(null)).Clear();
             ((HashSet<string>)Field("OptionNames").GetValue(null)).Clear();
             Field("_seenCatalogCount").SetValue(null, -1);
+            // So is the settings menu that shows its boxes.
+            ((IDictionary)typeof(ModIndexedOptionCollection).GetField("_optionCollections", BindingFlags.Instance | BindingFlags.NonPublic)
+                .GetValue(ModSettingsManager.OptionCollection)).Remove(GalvoLiaPlugin.PluginGUID);
         }
 
         public void Dispose()

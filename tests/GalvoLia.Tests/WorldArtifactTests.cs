@@ -47,7 +47,7 @@ namespace GalvoLia.Tests
             Host.AddPlayer("Ann");
             Host.BeginStage();
             CharacterMaster boss = Summon(masters[0], new Vector3(5f, 0f, 0f));
-            boss.isBoss = true;
+            new GameObject("BossGroup").AddComponent<BossGroup>().combatSquad.AddMember(boss);
             CharacterMaster enemy = Summon(masters[0], new Vector3(-5f, 0f, 0f));
             Host.Step(1);
 
@@ -66,11 +66,10 @@ namespace GalvoLia.Tests
         [Fact]
         public void CopulationSpawnsAThirdBetweenTwoCloseEnemiesThenWaits()
         {
-            GameObject[] masters = RegisterMonsters("Lemurian");
             Host.StartRun(new[] { ArtifactRegistry.Copulation });
             Host.BeginStage();
-            Summon(masters[0], new Vector3(0f, 0f, 0f));
-            Summon(masters[0], new Vector3(8f, 0f, 0f));
+            Host.AddEnemy(new Vector3(0f, 0f, 0f));
+            Host.AddEnemy(new Vector3(8f, 0f, 0f));
 
             Host.Step(240);
             Assert.Equal(2, LivingMonsters().Length);
@@ -85,12 +84,12 @@ namespace GalvoLia.Tests
         [Fact]
         public void CopulationLeavesEnemiesOutOfRangeOrOfAnotherKind()
         {
-            GameObject[] masters = RegisterMonsters("Lemurian", "Beetle");
+            GameObject[] masters = RegisterMonsters("Beetle");
             Host.StartRun(new[] { ArtifactRegistry.Copulation });
             Host.BeginStage();
-            Summon(masters[0], new Vector3(0f, 0f, 0f));
-            Summon(masters[0], new Vector3(11f, 0f, 0f));
-            Summon(masters[1], new Vector3(1f, 0f, 0f));
+            Host.AddEnemy(new Vector3(0f, 0f, 0f));
+            Host.AddEnemy(new Vector3(11f, 0f, 0f));
+            Summon(masters[0], new Vector3(1f, 0f, 0f));
 
             Host.Step(500);
             Assert.Equal(3, LivingMonsters().Length);
@@ -99,10 +98,9 @@ namespace GalvoLia.Tests
         [Fact]
         public void DoubledCopulationHalvesTheTimeBeforeMultiplying()
         {
-            GameObject[] masters = RegisterMonsters("Lemurian");
             StartRunDoubled(ArtifactRegistry.Copulation);
-            Summon(masters[0], new Vector3(0f, 0f, 0f));
-            Summon(masters[0], new Vector3(8f, 0f, 0f));
+            Host.AddEnemy(new Vector3(0f, 0f, 0f));
+            Host.AddEnemy(new Vector3(8f, 0f, 0f));
 
             Host.Step(130);
             Assert.Equal(3, LivingMonsters().Length);
@@ -124,8 +122,9 @@ namespace GalvoLia.Tests
             Host.Step(2);
             Assert.DoesNotContain("Artifact of Procession", Chats);
 
-            Host.BeginStage();
+            // The teleporter goes with its stage's scene.
             Object.Destroy(first.gameObject);
+            Host.BeginStage();
             TeleporterInteraction second = Teleporter(masters[0]);
             second.OnInteractionBegin(null);
             Assert.Contains("<color=#eb9447>Artifact of Procession</color>: 1 previous boss joins the teleporter.", Chats);
@@ -271,7 +270,7 @@ namespace GalvoLia.Tests
 
         /// <summary>
         /// Monster master prefabs as the game's catalogs hold them ("NameMaster" with an AI and an
-        /// inventory, its "NameBody" with a model), registered after the host's two bodies.
+        /// inventory, its "NameBody" with a model), registered after the host's two bodies and its master.
         /// </summary>
         private static GameObject[] RegisterMonsters(params string[] names)
         {
@@ -300,7 +299,7 @@ namespace GalvoLia.Tests
             }
 
             BodyCatalog.SetBodyPrefabs(bodies.ToArray());
-            MasterCatalog.SetEntries(masters);
+            MasterCatalog.SetEntries(masters.Prepend(MasterCatalog.FindMasterPrefab("LemurianMaster")).ToArray());
             return masters;
         }
 

@@ -21,6 +21,16 @@ namespace RoR2.Audio
     {
         private static NetworkSoundEventDef[] _defs = Array.Empty<NetworkSoundEventDef>();
 
+        /// <summary>The game's setter, called by the host side: numbers each def.</summary>
+        public static void SetNetworkSoundEventDefs(NetworkSoundEventDef[] newDefs)
+        {
+            _defs = newDefs ?? Array.Empty<NetworkSoundEventDef>();
+            for (int i = 0; i < _defs.Length; i++)
+            {
+                _defs[i].index = (NetworkSoundEventIndex)i;
+            }
+        }
+
         public static NetworkSoundEventIndex FindNetworkSoundEventIndex(string eventName)
         {
             for (int i = 0; i < _defs.Length; i++)
