@@ -598,7 +598,7 @@ namespace GalvoLia
                     // crit nerf, a 60-damage crit lands as 6.
                     ReadExclusive(attackerBody, out angel, out devil);
                     // No crit turns a critical hit back into a normal one; the crit nerf leaves
-                    // it at 10%; the on-hit curse removes the proc coefficient.
+                    // it at 10%; the on-hit curse removes the proc coefficient, crit or not.
                     if ((devil == NoCrit || SecondIs(attackerBody, false, NoCrit)) && damageInfo.crit)
                     {
                         // Dividing by the crit multiplier undoes the crit bonus: a 2x crit of 40
@@ -610,7 +610,7 @@ namespace GalvoLia
                     }
                     else if ((devil == CritNerf || SecondIs(attackerBody, false, CritNerf)) && damageInfo.crit)
                         damageInfo.damage *= 0.1f;
-                    else if (devil == NoOnHit || SecondIs(attackerBody, false, NoOnHit))
+                    if (devil == NoOnHit || SecondIs(attackerBody, false, NoOnHit))
                         damageInfo.procCoefficient = 0f;
                 }
             }
@@ -659,7 +659,7 @@ namespace GalvoLia
         private static void OnCharacterDeath(On.RoR2.GlobalEventManager.orig_OnCharacterDeath orig, GlobalEventManager self, DamageReport damageReport)
         {
             CharacterBody killer = damageReport != null ? damageReport.attackerBody : null;
-            bool wasNoOnKill = killer && Devil(killer) == NoOnKill;
+            bool wasNoOnKill = killer && (Devil(killer) == NoOnKill || SecondIs(killer, false, NoOnKill));
             // The previous values are saved and restored, so a death handled inside another
             // death's handling puts back the outer state instead of clearing it.
             CharacterMaster previousMaster = _suppressMaster;
@@ -678,7 +678,7 @@ namespace GalvoLia
         // The killer's own on-kill handling is skipped under the kill-effects curse.
         private static void OnKilledOther(On.RoR2.CharacterBody.orig_OnKilledOtherServer orig, CharacterBody self, DamageReport damageReport)
         {
-            if (self && Devil(self) == NoOnKill) return;
+            if (self && (Devil(self) == NoOnKill || SecondIs(self, false, NoOnKill))) return;
             orig(self, damageReport);
         }
 
@@ -1378,10 +1378,11 @@ namespace GalvoLia
 
         private static void ApplyStatus(CharacterBody body, DotController.DotIndex index, float duration)
         {
-            // The strength is tuned over DamageWindow, not over the duration the dot is applied
-            // for.
-            float perTickOfMaxHealth = StatusMultiplier(body, index, DamageWindow());
-            DotController.InflictDot(body.gameObject, body.gameObject, body.mainHurtBox, default(ProcChainMask), index, duration, perTickOfMaxHealth);
+            // The dot lasts the DamageWindow its strength is tuned over, so it deals the budget
+            // once, however long the curse lasts.
+            float window = DamageWindow();
+            float perTickOfMaxHealth = StatusMultiplier(body, index, window);
+            DotController.InflictDot(body.gameObject, body.gameObject, body.mainHurtBox, default(ProcChainMask), index, window, perTickOfMaxHealth);
         }
 
         // The 20-second damage budget is split across the rolls of the effect level.

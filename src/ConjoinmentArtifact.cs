@@ -213,7 +213,7 @@ namespace GalvoLia
 
             float currentPool = GetCurrentCombinedPool(hc);
             // Lowering goes through TakeDamage with the bypass flags. Raising, and the final
-            // split, set the fields directly.
+            // split, go through the network setters, so clients see them.
             if (currentPool > targetPool + 0.01f)
             {
                 hc.TakeDamage(new DamageInfo
@@ -243,8 +243,8 @@ namespace GalvoLia
             remaining -= newShield;
             float newBarrier = Mathf.Max(0f, remaining);
 
-            hc.health = newHealth;
-            hc.shield = newShield;
+            hc.Networkhealth = newHealth;
+            hc.Networkshield = newShield;
             hc.Networkbarrier = newBarrier;
         }
         

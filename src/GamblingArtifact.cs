@@ -475,10 +475,10 @@ namespace GalvoLia
 
             if (!_spinning)
             {
-                // Escape closes the menu without a bet.
+                // Escape closes the menu without a bet, as No Bet does, so a client tells the host.
                 if (Input.GetKeyDown(KeyCode.Escape))
                 {
-                    Resolve();
+                    OnNoBet();
                 }
 
                 return;

@@ -106,6 +106,8 @@ namespace GalvoLia
                 BaseAI ai = master.GetComponent<BaseAI>();
                 if (!body || !ai)
                     continue;
+                // The speed grows with time alone, so the stats are rebuilt every frame.
+                body.MarkAllStatsDirty();
                 CharacterBody target = NearestPlayer(body);
                 if (!target)
                     continue;

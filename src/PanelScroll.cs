@@ -261,7 +261,11 @@ namespace GalvoLia
                 return;
             }
 
-            float left = HostAxis(host, root, root.rect.xMin, false);
+            // The anchored position below is taken in the root's parent, which can sit below the
+            // host, so the corner is measured there.
+            RectTransform parent = root.parent as RectTransform;
+            float left = HostAxis(parent, root, root.rect.xMin, false);
+            float top = HostAxis(parent, root, root.rect.yMax, true);
             // An unmeasured root falls back to the host width less 32 units.
             float width = root.rect.width > 48f ? root.rect.width : host.rect.width - 32f;
 
@@ -274,10 +278,10 @@ namespace GalvoLia
             root.anchorMin = new Vector2(0f, 1f);
             root.anchorMax = new Vector2(0f, 1f);
             root.pivot = new Vector2(0f, 1f);
-            // Anchor and pivot are now the host's top-left corner, so this is an offset from that
-            // corner. With left -250, host xMin -290, top 200 and host yMax 270, the offset is
+            // Anchor and pivot are now the parent's top-left corner, so this is an offset from that
+            // corner. With left -250, parent xMin -290, top 200 and parent yMax 270, the offset is
             // (40, -70).
-            root.anchoredPosition = new Vector2(left - host.rect.xMin, slotBottom - host.rect.yMax);
+            root.anchoredPosition = new Vector2(left - parent.rect.xMin, top - parent.rect.yMax);
             root.sizeDelta = new Vector2(Mathf.Max(64f, width), height);
         }
 
@@ -304,8 +308,9 @@ namespace GalvoLia
         /// </summary>
         private static void KeepSlot(RectTransform host, RectTransform root)
         {
-            // Only one spacer exists per host. An existing one keeps the size it was made with.
-            RectTransform spacer = host.Find("WelneNorSpacer") as RectTransform;
+            // Only one spacer sits beside the root, where Unwrap finds it. An existing one keeps the
+            // size it was made with.
+            RectTransform spacer = root.parent.Find("WelneNorSpacer") as RectTransform;
             if (spacer)
             {
                 return;
@@ -313,7 +318,7 @@ namespace GalvoLia
 
             GameObject obj = new GameObject("WelneNorSpacer", typeof(RectTransform), typeof(LayoutElement));
             spacer = obj.GetComponent<RectTransform>();
-            spacer.SetParent(host, false);
+            spacer.SetParent(root.parent, false);
             spacer.SetSiblingIndex(root.GetSiblingIndex());
             spacer.anchorMin = root.anchorMin;
             spacer.anchorMax = root.anchorMax;

@@ -143,6 +143,11 @@ internal static class TributeArtifact
         /// returns.
         /// </summary>
         public bool ReturnsItem;
+        /// <summary>
+        /// The instance id of the enemy the item was granted to, which alone gives it up. 0 on
+        /// entries whose holder only gates the return.
+        /// </summary>
+        public int HolderId;
     }
 
     #region Player gain redirect
@@ -355,7 +360,8 @@ internal static class TributeArtifact
             Kind = kind,
             TempDuration = tempDuration,
             PartnerId = partnerId,
-            ReturnsItem = returnsItem
+            ReturnsItem = returnsItem,
+            HolderId = returnsItem ? bodyId : 0
         });
     }
 
@@ -816,7 +822,10 @@ internal static class TributeArtifact
         ReturnList(returnable);
     }
 
-    /// <summary>Pulls this deal's items back off one enemy, clamped to what is still held.</summary>
+    /// <summary>
+    /// Pulls this deal's items back off the enemy they were granted to, clamped to what is still
+    /// held.
+    /// </summary>
     private static void StripFromEnemy(CharacterBody enemyBody, List<HeldItem> list)
     {
         Inventory inventory = enemyBody.inventory
@@ -832,7 +841,7 @@ internal static class TributeArtifact
             {
                 HeldItem held = list[i];
 
-                if (held == null || held.ItemIndex == ItemIndex.None || held.Count <= 0)
+                if (held == null || held.HolderId != enemyBody.GetInstanceID() || held.ItemIndex == ItemIndex.None || held.Count <= 0)
                     continue;
 
                 switch (held.Kind)
@@ -880,6 +889,18 @@ internal static class TributeArtifact
             {
                 if (pair.Value[i] != null && pair.Value[i].ReturnsItem)
                     returnable.Add(pair.Value[i]);
+            }
+        }
+
+        // Enemies still alive, as when the artifact is turned off mid-stage, give up what they
+        // hold and their mark before the items go home.
+        ReadOnlyCollection<CharacterBody> bodies = CharacterBody.readOnlyInstancesList;
+        for (int i = 0; i < bodies.Count; i++)
+        {
+            if (bodies[i] && HeldByEnemyId.TryGetValue(bodies[i].GetInstanceID(), out List<HeldItem> held))
+            {
+                StripFromEnemy(bodies[i], held);
+                UnmarkEnemy(bodies[i]);
             }
         }
 

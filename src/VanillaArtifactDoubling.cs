@@ -97,17 +97,14 @@ namespace GalvoLia
             // level 3 gives 6.
             int swarms = Scale(RoR2Content.Artifacts.Swarms);
             SetSwarmsCount(swarms >= 2 ? swarms * 2 : 2);
-            if (IsDoubled(RoR2Content.Artifacts.Glass))
+            // Force every player body to recompute, otherwise a Glass level raised or lowered
+            // only shows once a stats refresh happens (e.g. an item pickup).
+            foreach (TeamComponent teammate in TeamComponent.GetTeamMembers(TeamIndex.Player))
             {
-                // Force every player body to recompute, otherwise Glass only shows
-                // once a stats refresh happens (e.g. an item pickup).
-                foreach (TeamComponent teammate in TeamComponent.GetTeamMembers(TeamIndex.Player))
+                // Destroyed teammates or ones without a body are skipped.
+                if (teammate && teammate.body)
                 {
-                    // Destroyed teammates or ones without a body are skipped.
-                    if (teammate && teammate.body)
-                    {
-                        teammate.body.MarkAllStatsDirty();
-                    }
+                    teammate.body.MarkAllStatsDirty();
                 }
             }
         }
@@ -304,19 +301,20 @@ namespace GalvoLia
         // Enigma.
         private static void OnEnigmaTrigger(On.RoR2.Artifacts.EnigmaArtifactManager.orig_TriggerEnigmaServer orig, EquipmentSlot equipmentSlot, EquipmentIndex equipmentIndex, ref EquipmentLocation location)
         {
+            // The equipment is read before orig turns it into another one, and that used
+            // equipment is the one fired again.
+            Inventory inventory = equipmentSlot && equipmentSlot.characterBody ? equipmentSlot.characterBody.inventory : null;
+            EquipmentState state = inventory ? inventory.GetEquipment(ref location) : EquipmentState.empty;
             orig(equipmentSlot, equipmentIndex, ref location);
             if (!IsDoubled(RoR2Content.Artifacts.Enigma) || !equipmentSlot || !equipmentSlot.characterBody)
             {
                 return;
             }
-            Inventory inventory = equipmentSlot.characterBody.inventory;
             if (!inventory)
             {
                 return;
             }
-            // The equipment is re-read after orig, and that current equipment is the one fired.
             // Any level of 2 or more adds exactly one extra activation.
-            EquipmentState state = inventory.GetEquipment(ref location);
             if (state.equipmentIndex == EquipmentIndex.None)
             {
                 return;
@@ -367,6 +365,8 @@ namespace GalvoLia
                 position = report.victimBody.corePosition + Vector3.up,
                 rotation = Quaternion.identity,
                 summonerBodyObject = report.attackerBody ? report.attackerBody.gameObject : null,
+                // The wisps fight for the monsters, whoever made the kill.
+                teamIndexOverride = TeamIndex.Monster,
                 ignoreTeamMemberLimit = true
             };
             // One wisp comes from the vanilla artifact, so scale - 1 extra wisps are summoned from
@@ -489,11 +489,11 @@ namespace GalvoLia
         private static void OnDelusionSelected(On.RoR2.PickupPickerController.orig_OnDelusionPickupSelected orig, PickupPickerController self, int pickupSelectedIndex)
         {
             DelusionChestController chest = self ? self.GetComponent<DelusionChestController>() : null;
-            // Correctness and the pickup are read before orig resolves the chest. Only a correct
-            // guess is rewarded with extra copies.
-            bool correct = chest && chest.IsSelectedCorrectly();
+            // The pickup is read before orig resolves the chest, and correctness after orig has
+            // recorded the selection. Only a correct guess is rewarded with extra copies.
             PickupIndex pickup = chest ? chest.DelusionPickupIndex : PickupIndex.none;
             orig(self, pickupSelectedIndex);
+            bool correct = chest && chest.IsSelectedCorrectly();
             if (!correct || pickup == PickupIndex.none || !IsDoubled(GetDlcArtifact("Delusion")))
             {
                 return;

@@ -8,7 +8,7 @@ namespace RoR2
         /// <summary>The pickup the chest really held.</summary>
         public PickupIndex DelusionPickupIndex = PickupIndex.none;
 
-        /// <summary>The pickup the player chose (set by the chest's picker).</summary>
+        /// <summary>The pickup the player chose (recorded when the picker hands the choice to the chest).</summary>
         public PickupIndex selectedPickupIndex = PickupIndex.none;
 
         public bool IsSelectedCorrectly() => selectedPickupIndex != PickupIndex.none && selectedPickupIndex == DelusionPickupIndex;

@@ -29,12 +29,6 @@ namespace RoR2
 
             if (self.isDelusionChoice)
             {
-                DelusionChestController chest = self.GetComponent<DelusionChestController>();
-                if (chest)
-                {
-                    chest.selectedPickupIndex = self.options[choiceIndex].pickup.pickupIndex;
-                }
-
                 self.OnDelusionPickupSelected(choiceIndex);
                 return;
             }
@@ -51,13 +45,21 @@ namespace RoR2
             Destroy(self.gameObject, Time.deltaTime);
         }
 
-        /// <summary>A correct guess puts the chest's pickup in the world; a wrong one gives nothing.</summary>
+        /// <summary>
+        /// Records the chosen pickup on the chest; a correct guess puts the chest's pickup in the world,
+        /// a wrong one gives nothing.
+        /// </summary>
         public void OnDelusionPickupSelected(int pickupSelectedIndex) =>
             On.RoR2.PickupPickerController.OnDelusionPickupSelected_Chain(OnDelusionPickupSelectedOrig)(this, pickupSelectedIndex);
 
         private static void OnDelusionPickupSelectedOrig(PickupPickerController self, int pickupSelectedIndex)
         {
             DelusionChestController chest = self.GetComponent<DelusionChestController>();
+            if (chest)
+            {
+                chest.selectedPickupIndex = self.options[pickupSelectedIndex].pickup.pickupIndex;
+            }
+
             if (!chest || !chest.IsSelectedCorrectly())
             {
                 return;

@@ -140,6 +140,68 @@ namespace GalvoLia.Tests
         }
 
         [Fact]
+        public void AngelDevilBurnDealsThirtyPercentOfMaxHealthOnce()
+        {
+            Plugin.Config.Bind("Angel and Devil", "AngelWeight", 1f).Value = 0f;
+            Host.StartRun(new[] { ArtifactRegistry.AngelDevil });
+            CharacterMaster ann = Host.AddPlayer("Ann");
+            UnityEngine.Random.InitState(0);
+            do
+            {
+                Host.BeginStage();
+            }
+            while (!Rolls().Last().EndsWith("burning.</color>"));
+            HealthComponent health = ann.GetBody().healthComponent;
+            health.body.baseRegen = 0f;
+            health.body.levelRegen = 0f;
+            health.body.RecalculateStats();
+
+            Host.Step(1450);
+
+            Assert.Equal(110f * 0.3f, health.fullHealth - health.health, 0);
+        }
+
+        [Fact]
+        public void DoubledAngelDevilExtraCursesTakeEffect()
+        {
+            Plugin.Config.Bind("Angel and Devil", "AngelWeight", 1f).Value = 0f;
+            UnityEngine.Random.InitState(0);
+            StartRunDoubled(ArtifactRegistry.AngelDevil);
+            CharacterMaster ann = Host.AddPlayer("Ann");
+            ann.inventory.GiveItemPermanent(Items[0].itemIndex, 1);
+            string[] curses;
+
+            // An extra no on-kill curse empties the killer's inventory while the kill is handled.
+            do
+            {
+                Host.BeginStage();
+                curses = Rolls().TakeLast(2).ToArray();
+            }
+            while (curses[0].Contains("kill effects") || !curses[1].Contains("kill effects disabled"));
+            int held = -1;
+            Action<DamageReport> onDeath = report => held = report.attackerMaster.inventory.GetItemCountEffective(Items[0].itemIndex);
+            CharacterBody victim = Host.AddEnemy(new Vector3(5f, 0f, 0f)).GetBody();
+            Host.Step(1);
+            GlobalEventManager.onCharacterDeathServer += onDeath;
+            Hit(ann.GetBody(), victim, 1000f, 1f);
+            GlobalEventManager.onCharacterDeathServer -= onDeath;
+            Assert.Equal(0, held);
+
+            // With a crit curse and the on-hit curse, one of them an extra, a crit loses its procs too.
+            do
+            {
+                Host.BeginStage();
+                curses = Rolls().TakeLast(2).ToArray();
+            }
+            while (!curses.Any(c => c.Contains("on-hit effects disabled")) || !curses.Any(c => c.Contains("critical")));
+            victim = Host.AddEnemy(new Vector3(5f, 0f, 0f)).GetBody();
+            Host.Step(1);
+            var crit = new DamageInfo { attacker = ann.GetBodyObject(), damage = 10f, crit = true, procCoefficient = 1f, position = victim.corePosition };
+            victim.healthComponent.TakeDamage(crit);
+            Assert.Equal(0f, crit.procCoefficient);
+        }
+
+        [Fact]
         public void CadenceFreezesOtherSkillsAndRechargesThemByPrimaryHits()
         {
             Host.StartRun(new[] { ArtifactRegistry.Cadence });

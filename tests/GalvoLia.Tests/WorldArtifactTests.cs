@@ -163,8 +163,6 @@ namespace GalvoLia.Tests
 
             Host.Step(1500);
             Assert.Single(LivingMonsters());
-            // Its speed is set in the stat rebuild, which the game runs whenever stats change.
-            hunter.RecalculateStats();
             Assert.Equal(6f, hunter.moveSpeed, 1);
             hunter.healthComponent.TakeDamage(new DamageInfo { attacker = far.GetBody().gameObject, damage = 1000f });
             Assert.True(hunter.healthComponent.alive);
