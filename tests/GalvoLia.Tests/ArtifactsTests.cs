@@ -110,7 +110,7 @@ namespace GalvoLia.Tests
             (RoR2Content.Artifacts.Sacrifice, new[] { 0f }, new[] { 1f }), // drops from two kills rolling 7.5-8.5 and 15-16 (of 100)
             (RoR2Content.Artifacts.WeakAssKnees, new[] { 10f }, new[] { 20f }), // health lost to a 10 fall hit
             (RoR2Content.Artifacts.Swarms, new[] { 2f }, new[] { 4f }), // monsters one card spawns
-            (RoR2Content.Artifacts.WispOnDeath, new[] { 0f }, new[] { 1f }), // extra wisps from a monster's death
+            (RoR2Content.Artifacts.WispOnDeath, new[] { 0f }, new[] { 1f }), // extra monster wisps from a monster a player kills
             (RoR2Content.Artifacts.EliteOnly, new[] { 80f }, new[] { 120f }), // a spawned elite's max health
             (RoR2Content.Artifacts.Command, new[] { 1f }, new[] { 2f }), // pickups from one Command choice
             (DLC2Content.Artifacts.Delusion, new[] { 1f }, new[] { 2f }), // pickups from a right Delusion guess
@@ -219,9 +219,10 @@ namespace GalvoLia.Tests
                     Spawn(_lemurian);
                     return new float[] { Count<CharacterMaster>() - masters };
                 case "WispOnDeath":
-                    int wisps = Count<CharacterMaster>(m => m.name.StartsWith("Wisp"));
-                    Summon(_lemurian, TeamIndex.Monster).GetBody().healthComponent.Suicide();
-                    return new float[] { Count<CharacterMaster>(m => m.name.StartsWith("Wisp")) - wisps };
+                    System.Func<CharacterMaster, bool> monsterWisp = m => m.name.StartsWith("Wisp") && m.teamIndex == TeamIndex.Monster;
+                    int wisps = Count(monsterWisp);
+                    Summon(_lemurian, TeamIndex.Monster).GetBody().healthComponent.Suicide(_ann.GetBodyObject());
+                    return new float[] { Count(monsterWisp) - wisps };
                 case "EliteOnly":
                     CharacterBody elite = Spawn(_elite).GetComponent<CharacterMaster>().GetBody();
                     Host.Step(3);

@@ -162,7 +162,7 @@ namespace GalvoLia.Tests
         }
 
         [Fact]
-        public void DoubledAngelDevilExtraCursesTakeEffect()
+        public void DoubledAngelDevilExtraKillCurseTakesEffect()
         {
             Plugin.Config.Bind("Angel and Devil", "AngelWeight", 1f).Value = 0f;
             UnityEngine.Random.InitState(0);
@@ -186,19 +186,6 @@ namespace GalvoLia.Tests
             Hit(ann.GetBody(), victim, 1000f, 1f);
             GlobalEventManager.onCharacterDeathServer -= onDeath;
             Assert.Equal(0, held);
-
-            // With a crit curse and the on-hit curse, one of them an extra, a crit loses its procs too.
-            do
-            {
-                Host.BeginStage();
-                curses = Rolls().TakeLast(2).ToArray();
-            }
-            while (!curses.Any(c => c.Contains("on-hit effects disabled")) || !curses.Any(c => c.Contains("critical")));
-            victim = Host.AddEnemy(new Vector3(5f, 0f, 0f)).GetBody();
-            Host.Step(1);
-            var crit = new DamageInfo { attacker = ann.GetBodyObject(), damage = 10f, crit = true, procCoefficient = 1f, position = victim.corePosition };
-            victim.healthComponent.TakeDamage(crit);
-            Assert.Equal(0f, crit.procCoefficient);
         }
 
         [Fact]

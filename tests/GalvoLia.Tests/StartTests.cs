@@ -200,6 +200,24 @@ namespace GalvoLia.Tests
             Assert.True(itemRow.activeSelf);
         }
 
+        [Fact]
+        public void ArtifactPanelInAHolderBelowTheLayoutHostStaysInPlace()
+        {
+            RuleCategoryController controller = RulePanel(out RectTransform host, out _, out _);
+            RectTransform grid = controller.popoutPanelContentContainer;
+            RectTransform holder = Row(host, "Holder");
+            holder.SetSiblingIndex(grid.GetSiblingIndex());
+            holder.anchoredPosition = new Vector2(40f, -60f);
+            grid.SetParent(holder, false);
+
+            controller.SetupGridVoteDisplayPopout(Category("RULE_HEADER_ARTIFACTS"), null, null);
+
+            // The root stays where it was made in the holder: the grid's width and 200 high, about
+            // the holder's centre.
+            RectTransform root = (RectTransform)holder.Find("WelneNorScroll");
+            Assert.Equal(new Vector3(-50f, 100f, 0f), holder.InverseTransformPoint(root.TransformPoint(new Vector3(root.rect.xMin, root.rect.yMax, 0f))));
+        }
+
         /// <summary>Every handler of the plug-in on a static event or hook of the game and engine.</summary>
         private static List<string> PluginHandlers()
         {
