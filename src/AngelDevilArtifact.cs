@@ -895,8 +895,8 @@ namespace GalvoLia
                 body.SetBuffCount(AngelBuff.buffIndex, 0);
                 body.SetBuffCount(DevilBuff.buffIndex, roll.Effect);
                 body.SetBuffCount(SkillBuff.buffIndex, roll.Slot);
-                if (roll.Effect == Burn) ApplyStatus(body, DotController.DotIndex.Burn, duration);
-                else if (roll.Effect == Bleed) ApplyStatus(body, DotController.DotIndex.Bleed, duration);
+                if (roll.Effect == Burn) ApplyStatus(body, DotController.DotIndex.Burn);
+                else if (roll.Effect == Bleed) ApplyStatus(body, DotController.DotIndex.Bleed);
                 else if (roll.Effect == NoHeal) body.AddTimedBuff(RoR2Content.Buffs.HealingDisabled, duration);
             }
 
@@ -956,8 +956,8 @@ namespace GalvoLia
                     ChestDeadline[id] = RoR2.Run.instance.GetRunStopwatch() + ChestSeconds;
                 }
             }
-            else if (roll.Effect == Burn) ApplyStatus(body, DotController.DotIndex.Burn, duration);
-            else if (roll.Effect == Bleed) ApplyStatus(body, DotController.DotIndex.Bleed, duration);
+            else if (roll.Effect == Burn) ApplyStatus(body, DotController.DotIndex.Burn);
+            else if (roll.Effect == Bleed) ApplyStatus(body, DotController.DotIndex.Bleed);
             else if (roll.Effect == NoHeal) body.AddTimedBuff(RoR2Content.Buffs.HealingDisabled, duration);
             // Kept locked afterwards by Maintain.
             else if (roll.Effect == DisableSkill) LockSkill(body, roll.Slot);
@@ -1376,7 +1376,7 @@ namespace GalvoLia
             return locator && (locator.primary || locator.secondary || locator.utility || locator.special);
         }
 
-        private static void ApplyStatus(CharacterBody body, DotController.DotIndex index, float duration)
+        private static void ApplyStatus(CharacterBody body, DotController.DotIndex index)
         {
             // The dot lasts the DamageWindow its strength is tuned over, so it deals the budget
             // once, however long the curse lasts.

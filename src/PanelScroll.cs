@@ -270,7 +270,7 @@ namespace GalvoLia
             float width = root.rect.width > 48f ? root.rect.width : host.rect.width - 32f;
 
             // keep a slot for our space in the layout itself, then take it out and place it by hand
-            KeepSlot(host, root);
+            KeepSlot(root);
             LayoutElement element = root.GetComponent<LayoutElement>() ?? root.gameObject.AddComponent<LayoutElement>();
             element.ignoreLayout = true;
             element.layoutPriority = 1;
@@ -306,7 +306,7 @@ namespace GalvoLia
         /// Holds the slot where the layout group believes the ignored root still is, so
         /// the rows below it are not re-measured while the root has been taken out and moved.
         /// </summary>
-        private static void KeepSlot(RectTransform host, RectTransform root)
+        private static void KeepSlot(RectTransform root)
         {
             // Only one spacer sits beside the root, where Unwrap finds it. An existing one keeps the
             // size it was made with.

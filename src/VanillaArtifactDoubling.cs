@@ -301,25 +301,24 @@ namespace GalvoLia
         // Enigma.
         private static void OnEnigmaTrigger(On.RoR2.Artifacts.EnigmaArtifactManager.orig_TriggerEnigmaServer orig, EquipmentSlot equipmentSlot, EquipmentIndex equipmentIndex, ref EquipmentLocation location)
         {
-            // The equipment is read before orig turns it into another one, and that used
-            // equipment is the one fired again.
-            Inventory inventory = equipmentSlot && equipmentSlot.characterBody ? equipmentSlot.characterBody.inventory : null;
-            EquipmentState state = inventory ? inventory.GetEquipment(ref location) : EquipmentState.empty;
             orig(equipmentSlot, equipmentIndex, ref location);
             if (!IsDoubled(RoR2Content.Artifacts.Enigma) || !equipmentSlot || !equipmentSlot.characterBody)
             {
                 return;
             }
+            Inventory inventory = equipmentSlot.characterBody.inventory;
             if (!inventory)
             {
                 return;
             }
-            // Any level of 2 or more adds exactly one extra activation.
-            if (state.equipmentIndex == EquipmentIndex.None)
+            // orig has already turned the slot's equipment into another one, so the equipment
+            // that was used, handed in as equipmentIndex, is the one fired again. Any level of 2
+            // or more adds exactly one extra activation.
+            if (equipmentIndex == EquipmentIndex.None)
             {
                 return;
             }
-            EquipmentDef def = EquipmentCatalog.GetEquipmentDef(state.equipmentIndex);
+            EquipmentDef def = EquipmentCatalog.GetEquipmentDef(equipmentIndex);
             if (def)
             {
                 equipmentSlot.PerformEquipmentAction(def);
