@@ -402,7 +402,7 @@ namespace GalvoLia
                 || Bank.Chronobauble > 0f
                 || Bank.Tentabauble > 0f
                 || Bank.LeechingSeed > 0f
-                || Bank.Bleed > 100f
+                || Bank.Bleed > 0f
                 || Bank.CritHeal > 0f
                 || Bank.Explosion > 0f
                 || Bank.Stun > 0f;
