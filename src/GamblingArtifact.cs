@@ -251,7 +251,7 @@ namespace GalvoLia
 
         public static bool MenuOpen => _menuOpen;
 
-        private static readonly List<RoR2.ItemIndex> OfferBuffer = new List<RoR2.ItemIndex>(16);
+        private static readonly List<ItemIndex> OfferBuffer = new List<ItemIndex>(16);
         private static readonly List<Inventory> GrantBuffer = new List<Inventory>(32);
         private static readonly ItemTag[] EvolutionBannedTags =
         {
@@ -972,7 +972,7 @@ namespace GalvoLia
             // through OnSceneLoaded if the scene changes first.
             if (!TryTakeRandom(inventory, option.Tier, out ItemIndex offered))
             {
-                RoR2.Chat.SendBroadcastChat(new Chat.SimpleChatMessage
+                Chat.SendBroadcastChat(new Chat.SimpleChatMessage
                 {
                     baseToken = "<color=#e6c35c>Artifact of Gambling</color> couldn't find an item to wager."
                 });
@@ -1140,7 +1140,7 @@ namespace GalvoLia
             if (result == SpinResult.Jackpot)
             {
                 PayoutByChestId[chest.GetInstanceID()] = multiplier;
-                RoR2.Chat.SendBroadcastChat(new Chat.SimpleChatMessage
+                Chat.SendBroadcastChat(new Chat.SimpleChatMessage
                 {
                     baseToken = string.Format("<color=#e6c35c>Artifact of Gambling</color> jackpot. {0} is returned. Chest drops x{1}.", name, multiplier)
                 });
@@ -1148,7 +1148,7 @@ namespace GalvoLia
             else if (result == SpinResult.Win)
             {
                 PayoutByChestId[chest.GetInstanceID()] = multiplier;
-                RoR2.Chat.SendBroadcastChat(new Chat.SimpleChatMessage
+                Chat.SendBroadcastChat(new Chat.SimpleChatMessage
                 {
                     baseToken = string.Format("<color=#7dffb3>Artifact of Gambling</color> won. {0} is returned. Chest drops x{1}.", name, multiplier)
                 });
@@ -1158,7 +1158,7 @@ namespace GalvoLia
                 // Zero makes OnItemDrop empty the chest.
                 PayoutByChestId[chest.GetInstanceID()] = 0;
                 string lost = DescribeLostItem(GiveLostItemToEnemies(item), name);
-                RoR2.Chat.SendBroadcastChat(new Chat.SimpleChatMessage
+                Chat.SendBroadcastChat(new Chat.SimpleChatMessage
                 {
                     baseToken = "<color=#ff6b6b>Artifact of Gambling</color> lost. " + lost + " The chest is empty."
                 });
@@ -1170,7 +1170,7 @@ namespace GalvoLia
         /// With 50%, one copy and luck 0 the share is 0.1, so the jackpot is 5% at double pay and
         /// the win 45% at the usual multiplier.
         /// </summary>
-        private static GamblingArtifact.WheelOdds SplitOdds(float winChance, int usualMultiplier, float luck)
+        private static WheelOdds SplitOdds(float winChance, int usualMultiplier, float luck)
         {
             winChance = Mathf.Clamp01(winChance);
             int usual = Mathf.Max(1, usualMultiplier);
@@ -2225,7 +2225,7 @@ namespace GalvoLia
 
             if (!TryTakeRandom(inventory, tier, out offered))
             {
-                RoR2.Chat.SendBroadcastChat(new Chat.SimpleChatMessage
+                Chat.SendBroadcastChat(new Chat.SimpleChatMessage
                 {
                     baseToken = "<color=#e6c35c>Artifact of Gambling</color> couldn't find an item to wager."
                 });
