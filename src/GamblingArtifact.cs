@@ -931,18 +931,17 @@ namespace GalvoLia
             // The button is disabled when the player holds no removable, visible item of this
             // tier.
             int owned = CountTier(inventory, option.Tier);
-            BetOption captured = option;
 
             AddButton(_choicesRoot.transform, option.Label, option.Color, option.Color, owned > 0, () =>
             {
                 if (_clientMenu)
                 {
                     // A client sends only the tier number; the host takes the item and rolls.
-                    SendClientChoice((int)captured.Tier);
+                    SendClientChoice((int)option.Tier);
                 }
                 else
                 {
-                    BeginSpin(captured);
+                    BeginSpin(option);
                 }
             });
         }
@@ -2221,9 +2220,8 @@ namespace GalvoLia
             }
 
             Inventory inventory = GetInventory(bet.Activator);
-            ItemIndex offered;
 
-            if (!TryTakeRandom(inventory, tier, out offered))
+            if (!TryTakeRandom(inventory, tier, out ItemIndex offered))
             {
                 Chat.SendBroadcastChat(new Chat.SimpleChatMessage
                 {
