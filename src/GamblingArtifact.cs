@@ -440,15 +440,14 @@ namespace GalvoLia
                 // Keys are collected first because FinishRemoteBet removes entries from
                 // RemoteBets, which cannot change while it is being enumerated.
                 RemoteTickBuffer.Clear();
-                Dictionary<int, RemoteBet>.Enumerator bets = RemoteBets.GetEnumerator();
-                while (bets.MoveNext())
+                foreach (KeyValuePair<int, RemoteBet> entry in RemoteBets)
                 {
-                    RemoteBet bet = bets.Current.Value;
+                    RemoteBet bet = entry.Value;
                     // A deadline of zero means the client already answered. Otherwise, once 45
                     // seconds pass, the bet is cancelled and the chest opens as a normal purchase.
                     if (bet.ChoiceDeadline > 0f && Time.unscaledTime >= bet.ChoiceDeadline)
                     {
-                        RemoteTickBuffer.Add(bets.Current.Key);
+                        RemoteTickBuffer.Add(entry.Key);
                     }
                 }
 
