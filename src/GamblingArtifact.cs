@@ -2277,7 +2277,7 @@ namespace GalvoLia
 
             // Received values are clamped, so the result, slice counts and landing slice stay in
             // range for the wheel code.
-            _spinResult = (SpinResult)Mathf.Clamp(spin.Result, 0, 2);
+            _spinResult = (SpinResult)Mathf.Clamp(spin.Result, (int)SpinResult.Loss, (int)SpinResult.Jackpot);
             _sliceCount = Mathf.Max(1, spin.SliceCount);
             _jackpotSlices = Mathf.Max(0, spin.JackpotSlices);
             _winSlices = Mathf.Max(0, spin.WinSlices);
