@@ -63,7 +63,7 @@ namespace GalvoLia
                 return;
             RemoveBuffer.Clear();
             int total = 0;
-            for (ItemIndex index = (ItemIndex)0; (int)index < ItemCatalog.itemCount; index = (ItemIndex)((int)index + 1))
+            for (ItemIndex index = 0; (int)index < ItemCatalog.itemCount; index++)
             {
                 int count = inventory.GetItemCountPermanent(index);
                 if (count <= 0)
