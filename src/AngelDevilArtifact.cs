@@ -905,25 +905,25 @@ namespace GalvoLia
             if (oldDevil == NoEquipment && Count(body, DevilBuff) != NoEquipment) RestoreEquipment(body);
 
             // The double-chest blessing opens a window for the next chest; any other roll closes it.
-            int bodyId = MasterId(body);
+            int masterId = MasterId(body);
             if (roll.Angel && roll.Effect == DoubleChest && RoR2.Run.instance)
             {
-                ChestReady[bodyId] = true;
+                ChestReady[masterId] = true;
                 // Timed on the run stopwatch. Rolled at 100 s, the window closes at 130 s.
-                ChestDeadline[bodyId] = RoR2.Run.instance.GetRunStopwatch() + ChestSeconds;
+                ChestDeadline[masterId] = RoR2.Run.instance.GetRunStopwatch() + ChestSeconds;
             }
-            else { ChestReady.Remove(bodyId); ChestDeadline.Remove(bodyId); }
+            else { ChestReady.Remove(masterId); ChestDeadline.Remove(masterId); }
             body.MarkAllStatsDirty();
             return true;
         }
 
         // The other effect for an upgraded roll: rolled once more if it matches the previous one.
-        private static Roll DifferentRoll(CharacterBody body, Roll first)
+        private static Roll DifferentRoll(CharacterBody body, Roll previous)
         {
             Roll roll = MakeRoll(body);
             // Only one reroll. A second match is kept, so an extra can still equal the roll before
             // it.
-            if (roll.Angel == first.Angel && roll.Effect == first.Effect) roll = MakeRoll(body);
+            if (roll.Angel == previous.Angel && roll.Effect == previous.Effect) roll = MakeRoll(body);
             // The item is picked once here, so a shared extra gives every player the same item.
             if (roll.Angel && roll.Effect == CommonItem) roll.Item = PickRandomItem();
             return roll;
@@ -986,12 +986,12 @@ namespace GalvoLia
             int heldCount = Count(body, DevilBuff);
             // When the current main curse is Burn or Bleed, both are left out, so the next curse
             // is never either of them.
-            bool dropShape = heldCount == Burn || heldCount == Bleed;
+            bool dropDots = heldCount == Burn || heldCount == Bleed;
             List<int> pool = new List<int>(DevilEffects.Length);
             for (int i = 0; i < DevilEffects.Length; i++)
             {
                 if (DevilEffects[i] == DisableSkill && !hasSkill) continue;
-                if (dropShape && (DevilEffects[i] == Burn || DevilEffects[i] == Bleed)) continue;
+                if (dropDots && (DevilEffects[i] == Burn || DevilEffects[i] == Bleed)) continue;
                 pool.Add(DevilEffects[i]);
             }
             // Nothing left to pick: slow the player instead.
@@ -1381,8 +1381,8 @@ namespace GalvoLia
             // The dot lasts the DamageWindow its strength is tuned over, so it deals the budget
             // once, however long the curse lasts.
             float window = DamageWindow();
-            float perTickOfMaxHealth = StatusMultiplier(body, index, window);
-            DotController.InflictDot(body.gameObject, body.gameObject, body.mainHurtBox, default(ProcChainMask), index, window, perTickOfMaxHealth);
+            float damageMultiplier = StatusMultiplier(body, index, window);
+            DotController.InflictDot(body.gameObject, body.gameObject, body.mainHurtBox, default(ProcChainMask), index, window, damageMultiplier);
         }
 
         // The 20-second damage budget is split across the rolls of the effect level.
