@@ -78,16 +78,16 @@ namespace GalvoLia
         {
             // An Amalgamation bank takes precedence. The Recuperation profile is read only when
             // the attacker has no Amalgamation bank.
-            if (AmalgamationArtifact.TryGetPlayerBank(attacker, out AmalgamationArtifact.StatBank amEff))
+            if (AmalgamationArtifact.TryGetPlayerBank(attacker, out AmalgamationArtifact.StatBank statBank))
             {
                 profile = new OnHitProfile
                 {
-                    Collapse = amEff.Collapse, Atg = amEff.Atg, PlasmaShrimp = amEff.PlasmaShrimp,
-                    Ukulele = amEff.Ukulele, Polylute = amEff.Polylute, StickyBomb = amEff.StickyBomb,
-                    ChargedPerforator = amEff.ChargedPerforator, MeatHook = amEff.MeatHook,
-                    Chronobauble = amEff.Chronobauble, Tentabauble = amEff.Tentabauble,
-                    LeechingSeed = amEff.LeechingSeed, Bleed = amEff.Bleed, CritHeal = amEff.CritHeal,
-                    Explosion = amEff.Explosion, Stun = amEff.Stun
+                    Collapse = statBank.Collapse, Atg = statBank.Atg, PlasmaShrimp = statBank.PlasmaShrimp,
+                    Ukulele = statBank.Ukulele, Polylute = statBank.Polylute, StickyBomb = statBank.StickyBomb,
+                    ChargedPerforator = statBank.ChargedPerforator, MeatHook = statBank.MeatHook,
+                    Chronobauble = statBank.Chronobauble, Tentabauble = statBank.Tentabauble,
+                    LeechingSeed = statBank.LeechingSeed, Bleed = statBank.Bleed, CritHeal = statBank.CritHeal,
+                    Explosion = statBank.Explosion, Stun = statBank.Stun
                 };
                 return true;
             }
@@ -279,7 +279,7 @@ namespace GalvoLia
             // victim. Every target found gets its own orb at the full per-stack damage.
             BounceOrb.SearchForTargets(search, team, damageInfo.position, 30f, 10, targets, bounceIgnore);
             // All orbs from this hit share this one list instance.
-            var ignoreWeaselChain = new List<HealthComponent> { primary };
+            var bounced = new List<HealthComponent> { primary };
             for (int i = 0; i < targets.Count; i++)
             {
                 if (!targets[i]) continue;
@@ -293,7 +293,7 @@ namespace GalvoLia
                     procChainMask = damageInfo.procChainMask,
                     procCoefficient = 0.33f,
                     damageColorIndex = DamageColorIndex.Item,
-                    bouncedObjects = ignoreWeaselChain,
+                    bouncedObjects = bounced,
                     target = targets[i]
                 };
                 orb.procChainMask.AddProc(ProcType.BounceNearby);
