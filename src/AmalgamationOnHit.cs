@@ -249,7 +249,6 @@ namespace GalvoLia
             // Marking LightningStrikeOnHit on the strike's mask stops the strike's own hit from
             // calling up another strike.
             mask.AddProc(ProcType.LightningStrikeOnHit);
-            OrbManager manager = OrbManager.instance;
             var orb = new SimpleLightningStrikeOrb
             {
                 attacker = attacker.gameObject,
@@ -260,7 +259,7 @@ namespace GalvoLia
                 procCoefficient = 1f,
                 target = victimBody.mainHurtBox
             };
-            manager.AddOrb(orb);
+            OrbManager.instance.AddOrb(orb);
         }
 
         private static void TryMeatHook(OnHitProfile bank, DamageInfo damageInfo, CharacterBody attacker,
