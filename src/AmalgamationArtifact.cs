@@ -816,7 +816,6 @@ namespace GalvoLia
             label.fontSize = 14f;
             label.alignment = TMPro.TextAlignmentOptions.Center;
             ApplyHealthBarSlant(label, master);
-            label.fontSize = 14f;
             // Lines without a style or color fall back to a gold tint.
             label.color = !string.IsNullOrEmpty(gain.Style) ||
                 !string.IsNullOrEmpty(gain.ColorHex)
