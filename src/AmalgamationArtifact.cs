@@ -1109,11 +1109,11 @@ namespace GalvoLia
                 ": " + value;
             // Closing tags at the end of the original line are re-added if the rewrite dropped
             // them.
-            var track = System.Text.RegularExpressions.Regex.Match(
+            var closingTags = System.Text.RegularExpressions.Regex.Match(
                 line, @"(</[^>]+>\s*)+$");
-            if (track.Success && expanded.IndexOf(track.Value,
+            if (closingTags.Success && expanded.IndexOf(closingTags.Value,
                 StringComparison.Ordinal) < 0)
-                expanded += track.Value;
+                expanded += closingTags.Value;
             return true;
         }
 
