@@ -568,13 +568,13 @@ internal static class TributeArtifact
         // entry.
         if (MarkerByBodyId.TryGetValue(bodyId, out GameObject existing) && existing)
         {
-            Highlight refresh = existing.GetComponent<Highlight>();
+            Highlight highlight = existing.GetComponent<Highlight>();
 
-            if (refresh)
+            if (highlight)
             {
-                refresh.isOn = true;
-                refresh.highlightColor = Highlight.HighlightColor.custom;
-                refresh.CustomColor = MarkColor;
+                highlight.isOn = true;
+                highlight.highlightColor = Highlight.HighlightColor.custom;
+                highlight.CustomColor = MarkColor;
             }
 
             return;
@@ -797,15 +797,15 @@ internal static class TributeArtifact
 
             for (int i = 0; i < list.Count; i++)
             {
-                HeldItem id = list[i];
+                HeldItem held = list[i];
 
-                if (id == null || !id.ReturnsItem)
+                if (held == null || !held.ReturnsItem)
                     continue;
 
-                Forget(id, bodyId);
+                Forget(held, bodyId);
                 // The moved entry keeps ReturnsItem set, so the last surviving holder is the one
                 // whose death sends the item home.
-                successorList.Add(id);
+                successorList.Add(held);
             }
 
             return;
