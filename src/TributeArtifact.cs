@@ -462,12 +462,7 @@ internal static class TributeArtifact
         if (!ownerInventory)
             return null;
 
-        CharacterMaster master = ownerInventory.GetComponent<CharacterMaster>();
-
-        if (master && master.playerCharacterMasterController)
-            return master;
-
-        return master;
+        return ownerInventory.GetComponent<CharacterMaster>();
     }
 
     #endregion
