@@ -86,8 +86,8 @@ internal static class MonopolyArtifact
         }
         // Server and client keep separate object tables, so the lookup must match the side that is
         // running.
-        GameObject obj = NetworkServer.active ? NetworkServer.FindLocalObject(id) : ClientScene.FindLocalObject(id);
-        owner = obj ? obj.GetComponent<CharacterMaster>() : null;
+        GameObject ownerObject = NetworkServer.active ? NetworkServer.FindLocalObject(id) : ClientScene.FindLocalObject(id);
+        owner = ownerObject ? ownerObject.GetComponent<CharacterMaster>() : null;
         if (!owner) return false;
         // Only the object reference is cached; OwnerIds is left as received.
         Owners[item] = owner; // cached for later lookups
@@ -179,10 +179,10 @@ internal static class MonopolyArtifact
         {
             for (int i = 0; i < moves.Count; i++)
             {
-                (Inventory taker, int count) = moves[i];
+                (Inventory source, int count) = moves[i];
                 // A move is skipped if either inventory has been destroyed since collection.
-                if (!taker || !owner.inventory) continue;
-                taker.RemoveItemPermanent(item, count);
+                if (!source || !owner.inventory) continue;
+                source.RemoveItemPermanent(item, count);
                 owner.inventory.GiveItemPermanent(item, count);
             }
         });
