@@ -1502,15 +1502,15 @@ namespace GalvoLia
             // position is set in world space afterwards, so it lands correctly either way.
             if (_plate.parent != _tip.transform) _plate.SetParent(_tip.transform, false);
             // Corners come back in world space, so offsets follow the tooltip's scale.
-            var c = new Vector3[4];
-            headerRt.GetWorldCorners(c);
+            var corners = new Vector3[4];
+            headerRt.GetWorldCorners(corners);
             // The floor keeps the offsets from collapsing to zero or flipping when the scale is
             // zero or negative.
             float scale = Mathf.Max(0.01f, _tip.transform.lossyScale.y);
             // With a bottom-left pivot, the plate grows up and right from the header corner.
             _plate.pivot = new Vector2(0f, 0f);
             // Top-left corner of the header: 8px to the right, 2px above.
-            _plate.position = c[1] + new Vector3(8f * scale, 2f * scale, 0f);
+            _plate.position = corners[1] + new Vector3(8f * scale, 2f * scale, 0f);
             // Later siblings draw on top in Unity UI, so this keeps the plate above the tooltip's
             // other children.
             _plate.SetAsLastSibling();
