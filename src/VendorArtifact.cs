@@ -563,7 +563,7 @@ namespace GalvoLia
             }
             if (NetworkServer.active)
             {
-                string reason ;
+                string reason;
                 bool bought = equipment ? TryBuyEquipment(_shopper, (EquipmentIndex)item, out reason) : TryBuy(_shopper, item, out reason);
                 _status = bought ? "Purchased." : reason;
                 VendorShopUi.SetStatus(_status);
