@@ -225,28 +225,28 @@ namespace GalvoLia
 
         private static void StretchIconsDown(RectTransform host, RectTransform root)
         {
-            RectTransform random = FindNamed(host, "RandomButton") as RectTransform;
-            if (!random || host.rect.height < 200f)
+            RectTransform randomButton = FindNamed(host, "RandomButton") as RectTransform;
+            if (!randomButton || host.rect.height < 200f)
             {
                 return;
             }
 
             // our space goes down to the randomise button or the bottom
             // of the panel frame, whichever is highest on screen
-            float slotBottom = HostAxis(host, root, root.rect.yMax, true);
+            float slotTop = HostAxis(host, root, root.rect.yMax, true);
             // The floor keeps at least 96 units clear at the bottom of the host.
             float floor = host.rect.yMin + 96f;
-            float diceTop = DiceTop(host, random) + 8f;
+            float diceTop = DiceTop(host, randomButton) + 8f;
             float bottom = floor;
             // The dice top is used only when it lies above the floor and leaves at least 160 units
             // under the slot's top. Otherwise the floor is used. With a top of 200, a floor of
             // -250 and a dice top of -100, the slot ends at -100 and is 300 high.
-            if (diceTop > floor && diceTop < slotBottom - 160f)
+            if (diceTop > floor && diceTop < slotTop - 160f)
             {
                 bottom = diceTop;
             }
 
-            float height = slotBottom - bottom;
+            float height = slotTop - bottom;
             // When less than 120 units are available, the slot keeps the size the layout gave it.
             if (height < 120f)
             {
@@ -316,8 +316,8 @@ namespace GalvoLia
                 return;
             }
 
-            GameObject obj = new GameObject("WelneNorSpacer", typeof(RectTransform), typeof(LayoutElement));
-            spacer = obj.GetComponent<RectTransform>();
+            GameObject spacerObj = new GameObject("WelneNorSpacer", typeof(RectTransform), typeof(LayoutElement));
+            spacer = spacerObj.GetComponent<RectTransform>();
             spacer.SetParent(root.parent, false);
             spacer.SetSiblingIndex(root.GetSiblingIndex());
             spacer.anchorMin = root.anchorMin;
@@ -347,7 +347,7 @@ namespace GalvoLia
             Image[] parts = panel.GetComponentsInChildren<Image>(true);
             Vector3[] corners = new Vector3[4];
             bool found = false;
-            float framePerimeter = float.MaxValue;
+            float frameCentre = float.MaxValue;
             float frameTop = 0f;
             for (int i = 0; i < parts.Length; i++)
             {
@@ -366,22 +366,22 @@ namespace GalvoLia
 
                 rt.GetWorldCorners(corners);
                 float top = float.MinValue;
-                float perimeter = 0f;
+                float centre = 0f;
                 for (int c = 0; c < 4; c++)
                 {
                     float y = host.InverseTransformPoint(corners[c]).y;
                     top = Mathf.Max(top, y);
-                    perimeter += y;
+                    centre += y;
                 }
                 // The sum of the four corner heights divided by four is the image's centre height
                 // in host space.
-                perimeter /= 4f;
+                centre /= 4f;
 
                 // the image whose centre sits lowest is taken as the frame
-                if (!found || perimeter < framePerimeter)
+                if (!found || centre < frameCentre)
                 {
                     found = true;
-                    framePerimeter = perimeter;
+                    frameCentre = centre;
                     frameTop = top;
                 }
             }
@@ -425,15 +425,15 @@ namespace GalvoLia
             {
                 for (int i = 0; i < container.childCount; i++)
                 {
-                    GameObject obj = container.GetChild(i).gameObject;
+                    GameObject child = container.GetChild(i).gameObject;
                     // Only objects active at this point are recorded, so showing them later never
                     // activates something that was hidden by something else.
-                    if (!obj.activeSelf)
+                    if (!child.activeSelf)
                     {
                         continue;
                     }
-                    obj.SetActive(false);
-                    HiddenItems.Add(obj);
+                    child.SetActive(false);
+                    HiddenItems.Add(child);
                 }
             }
 
@@ -720,20 +720,20 @@ namespace GalvoLia
             fitter.horizontalFit = ContentSizeFitter.FitMode.Unconstrained;
             fitter.verticalFit = ContentSizeFitter.FitMode.PreferredSize;
 
-            ScrollRect rect = rootObj.AddComponent<ScrollRect>();
-            rect.viewport = viewport;
-            rect.content = content;
-            rect.horizontal = false;
-            rect.vertical = true;
-            rect.movementType = ScrollRect.MovementType.Clamped;
-            rect.scrollSensitivity = 40f;
-            rect.verticalScrollbar = bar;
-            rect.verticalScrollbarVisibility = ScrollRect.ScrollbarVisibility.Permanent;
-            rect.inertia = true;
+            ScrollRect scrollRect = rootObj.AddComponent<ScrollRect>();
+            scrollRect.viewport = viewport;
+            scrollRect.content = content;
+            scrollRect.horizontal = false;
+            scrollRect.vertical = true;
+            scrollRect.movementType = ScrollRect.MovementType.Clamped;
+            scrollRect.scrollSensitivity = 40f;
+            scrollRect.verticalScrollbar = bar;
+            scrollRect.verticalScrollbarVisibility = ScrollRect.ScrollbarVisibility.Permanent;
+            scrollRect.inertia = true;
 
             WelneNorScroll scroller = rootObj.GetComponent<WelneNorScroll>();
             scroller.Content = content;
-            scroller.Scroll = rect;
+            scroller.Scroll = scrollRect;
             // The new scroller is marked to start pinned at the top.
             scroller.PinToTop = true;
             return scroller;
