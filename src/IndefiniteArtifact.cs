@@ -78,10 +78,8 @@ namespace GalvoLia
         public static void RegisterSettings()
         {
             // Bind must have run first, or the option is built from a null entry.
-            var delay = _delay;
-
             ModSettingsManager.AddOption(
-                new StepSliderOption(delay, new StepSliderConfig
+                new StepSliderOption(_delay, new StepSliderConfig
                 {
                     min = 1f, max = 600f, increment = 1f, FormatString = "{0:0}s",
                     name = "Respawn delay",
