@@ -141,16 +141,16 @@ namespace GalvoLia
             // for the next tick.
             for (int i = Pending.Count - 1; i >= 0; i--)
             {
-                PendingRespawn p = Pending[i];
-                if (now < p.SpawnAt)
+                PendingRespawn pending = Pending[i];
+                if (now < pending.SpawnAt)
                 {
                     continue;
                 }
                 // The entry is removed before the spawn is tried. A spawn that TrySpawn skips or
                 // that fails is dropped, never retried.
                 Pending.RemoveAt(i);
-                DestroyGhost(p.Ghost);
-                TrySpawn(p);
+                DestroyGhost(pending.Ghost);
+                TrySpawn(pending);
             }
         }
 
