@@ -112,7 +112,6 @@ namespace GalvoLia
         private static void Add(string name, ConfigEntry<float> entry,
             RiskOfOptions.OptionConfigs.StepSliderConfig template)
         {
-            var captured = entry;
             var config = new RiskOfOptions.OptionConfigs.StepSliderConfig
             {
                 name = name, min = template.min, max = template.max,
@@ -120,7 +119,7 @@ namespace GalvoLia
                 category = "Patience"
             };
             RiskOfOptions.ModSettingsManager.AddOption(
-                new RiskOfOptions.Options.StepSliderOption(captured, config));
+                new RiskOfOptions.Options.StepSliderOption(entry, config));
         }
 
         // ------------------------------------------------------- hooks
