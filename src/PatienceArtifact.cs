@@ -516,8 +516,8 @@ namespace GalvoLia
         private static void OnFaultMessage(NetworkMessage message)
         {
             if (!NetworkServer.active || message == null) return;
-            var msg = message.ReadMessage<FaultMessage>();
-            var body = NetworkServer.FindLocalObject(msg.BodyId);
+            var fault = message.ReadMessage<FaultMessage>();
+            var body = NetworkServer.FindLocalObject(fault.BodyId);
             if (!body) return;
             var identity = body.GetComponent<NetworkIdentity>();
             // Only the connection that owns the body can report it, so one client cannot get
