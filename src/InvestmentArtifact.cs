@@ -217,7 +217,7 @@ internal static class InvestmentArtifact
                 CharacterMaster master = MasterFor(self);
                 // The snap waits until targetValue reaches the granted total so the display never
                 // jumps to a stale value. Removing the entry lets later changes animate as usual.
-                if (master && SnapTo.TryGetValue(master, out int snapping) && self.targetValue >= snapping)
+                if (master && SnapTo.TryGetValue(master, out int grantedTotal) && self.targetValue >= grantedTotal)
                 {
                     SetDisplay(self, self.targetValue);
                     SnapTo.Remove(master);
