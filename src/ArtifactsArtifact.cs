@@ -123,7 +123,7 @@ namespace GalvoLia
 
             _seenCatalogCount = count;
             PendingOptions.Clear();
-            for (var i = (ArtifactIndex)0; (int)i < count; i = (ArtifactIndex)((int)i + 1))
+            for (ArtifactIndex i = 0; (int)i < count; i++)
             {
                 var def = ArtifactCatalog.GetArtifactDef(i);
                 if (def && !string.IsNullOrEmpty(def.cachedName) && Allowed.Contains(def.cachedName) &&
@@ -289,7 +289,7 @@ namespace GalvoLia
             }
 
             CandidateBuffer.Clear();
-            for (var i = (ArtifactIndex)0; (int)i < ArtifactCatalog.artifactCount; i = (ArtifactIndex)((int)i + 1))
+            for (ArtifactIndex i = 0; (int)i < ArtifactCatalog.artifactCount; i++)
             {
                 var def = ArtifactCatalog.GetArtifactDef(i);
                 if (!def || !PoolAllows(def))
