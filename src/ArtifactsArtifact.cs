@@ -387,10 +387,10 @@ namespace GalvoLia
 
         private static string ChatName(ArtifactDef pick)
         {
-            var n = Language.GetString(pick.nameToken);
+            var localized = Language.GetString(pick.nameToken);
             // Language.GetString returns the token itself when no translation exists, so that case
             // falls back to cachedName.
-            return string.IsNullOrEmpty(n) || n == pick.nameToken ? pick.cachedName : n;
+            return string.IsNullOrEmpty(localized) || localized == pick.nameToken ? pick.cachedName : localized;
         }
 
         private static bool PoolAllows(ArtifactDef def)
