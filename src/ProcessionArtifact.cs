@@ -176,7 +176,6 @@ namespace GalvoLia
         /// </summary>
         public static void RegisterSettings()
         {
-            var itemMultiplier = _itemMultiplier;
             var config = new IntSliderConfig
             {
                 name = "Item multiplier",
@@ -186,7 +185,7 @@ namespace GalvoLia
                 max = 10,
                 formatString = "{0}x",
             };
-            ModSettingsManager.AddOption(new IntSliderOption(itemMultiplier, config));
+            ModSettingsManager.AddOption(new IntSliderOption(_itemMultiplier, config));
         }
 
         public static void Hooks()
