@@ -159,8 +159,8 @@ namespace GalvoLia
             }
 
             // The per-artifact theft-strength knob (doubled multiplies it; 0 stops theft for this hit).
-            int spree = ArtifactRegistry.GetEffectLevel(ArtifactRegistry.Piracy);
-            if (spree <= 0)
+            int effectLevel = ArtifactRegistry.GetEffectLevel(ArtifactRegistry.Piracy);
+            if (effectLevel <= 0)
             {
                 return;
             }
@@ -222,8 +222,8 @@ namespace GalvoLia
             // Steal attempts per hit are ItemsPerHit times the effect level: ItemsPerHit 3 with a
             // doubled artifact (level 2) gives 6. Before Bind, or with a value below 1, the
             // per-level count is 1.
-            int perLoot = Mathf.Max(1, _perHit != null ? _perHit.Value : 1) * spree;
-            for (int n = 0; n < perLoot; n++)
+            int attempts = Mathf.Max(1, _perHit != null ? _perHit.Value : 1) * effectLevel;
+            for (int n = 0; n < attempts; n++)
             {
                 // Stop at the first failure: once nothing is stealable, later attempts would fail
                 // too, so only items actually removed are recorded.
