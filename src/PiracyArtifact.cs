@@ -432,7 +432,7 @@ namespace GalvoLia
 
         private static void AnnounceTheft(CharacterBody enemyBody, ItemIndex itemIndex)
         {
-            if (!NetworkServer.active || !(bool)enemyBody)
+            if (!NetworkServer.active || !enemyBody)
             {
                 return;
             }
@@ -499,7 +499,7 @@ namespace GalvoLia
         // Server: mark the thief with the buff and its outline.
         private static void MarkEnemy(CharacterBody enemyBody)
         {
-            if (!NetworkServer.active || !(bool)enemyBody || !(bool)MarkBuff)
+            if (!NetworkServer.active || !enemyBody || !MarkBuff)
             {
                 return;
             }
@@ -553,7 +553,7 @@ namespace GalvoLia
 
         private static void EnsureMarker(CharacterBody body)
         {
-            if (!(bool)body)
+            if (!body)
             {
                 return;
             }
