@@ -400,9 +400,9 @@ namespace GalvoLia
             };
 
             // Recalculate so the synchronized wound is applied to the body.
-            GameObject master = NetworkClient.active ? ClientScene.FindLocalObject(wound.NetId) : null;
-            CharacterMaster characterMaster = master ? master.GetComponent<CharacterMaster>() : null;
-            CharacterBody body = characterMaster ? characterMaster.GetBody() : null;
+            GameObject masterObject = NetworkClient.active ? ClientScene.FindLocalObject(wound.NetId) : null;
+            CharacterMaster master = masterObject ? masterObject.GetComponent<CharacterMaster>() : null;
+            CharacterBody body = master ? master.GetBody() : null;
             if (body)
             {
                 body.RecalculateStats();
