@@ -552,8 +552,7 @@ namespace GalvoLia
             body.RecalculateStats();
             if (body.healthComponent)
             {
-                // Health is capped at the larger of full health or the new maximum, whichever is
-                // lower.
+                // Health is set to full health or the new maximum, whichever is lower.
                 body.healthComponent.Networkhealth = Mathf.Min(body.healthComponent.fullHealth, body.maxHealth);
             }
         }
