@@ -248,7 +248,7 @@ namespace GalvoLia
         {
             AISkillDriver[] drivers = ai.skillDrivers;
             AISkillDriver combat = null;
-            AISkillDriver overflow = null;
+            AISkillDriver chase = null;
             if (drivers != null)
             {
                 for (int i = 0; i < drivers.Length; i++)
@@ -258,8 +258,8 @@ namespace GalvoLia
                         continue;
                     if (combat == null && driver.skillSlot == SkillSlot.Primary)
                         combat = driver;
-                    else if (overflow == null)
-                        overflow = driver;
+                    else if (chase == null)
+                        chase = driver;
                     else
                         driver.enabled = false;
                 }
@@ -267,17 +267,17 @@ namespace GalvoLia
             if (combat)
                 PrepareHuntDriver(combat, 0f, 8f, true);
 
-            if (!overflow)
+            if (!chase)
             {
-                overflow = ai.gameObject.AddComponent<AISkillDriver>();
-                overflow.customName = "ObliteratorChase";
+                chase = ai.gameObject.AddComponent<AISkillDriver>();
+                chase.customName = "ObliteratorChase";
             }
             // The chase driver only moves. It never presses a skill.
-            overflow.skillSlot = SkillSlot.None;
-            overflow.requiredSkill = null;
-            PrepareHuntDriver(overflow, combat ? 7f : 0f, 2000f, false);
+            chase.skillSlot = SkillSlot.None;
+            chase.requiredSkill = null;
+            PrepareHuntDriver(chase, combat ? 7f : 0f, 2000f, false);
             // Combat is listed first, so it is picked whenever the target is within its range.
-            ai.skillDrivers = combat ? new[] { combat, overflow } : new[] { overflow };
+            ai.skillDrivers = combat ? new[] { combat, chase } : new[] { chase };
         }
 
         /// <summary>
