@@ -358,7 +358,7 @@ internal static class CooperationArtifact
         {
             return;
         }
-        CooperationArtifact.AssignMessage msg = message.ReadMessage<CooperationArtifact.AssignMessage>();
+        AssignMessage msg = message.ReadMessage<AssignMessage>();
         Assignment.Clear();
         for (int i = 0; i < msg.Viewers.Count; i++)
         {
@@ -373,7 +373,7 @@ internal static class CooperationArtifact
         {
             return;
         }
-        CooperationArtifact.AssignMessage msg = new CooperationArtifact.AssignMessage();
+        AssignMessage msg = new AssignMessage();
         foreach (KeyValuePair<NetworkInstanceId, NetworkInstanceId> pair in Assignment)
         {
             msg.Viewers.Add(pair.Key);
