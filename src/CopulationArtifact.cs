@@ -11,7 +11,7 @@ namespace GalvoLia;
 
 internal static class CopulationArtifact
 {
-    private static ConfigEntry<float> _proximity;
+    private static ConfigEntry<float> _timeBeforeMultiply;
     private static ConfigEntry<float> _cooldown;
     private static ConfigEntry<float> _radius;
 
@@ -25,14 +25,14 @@ internal static class CopulationArtifact
 
     public static void Bind(ConfigFile config)
     {
-        _proximity = config.Bind("Copulation", "TimeBeforeMultiply", 5f, new ConfigDescription("Seconds two of the same enemy must stay near each other before they multiply. Doubled artifacts halve this.", new AcceptableValueRange<float>(0.5f, 60f)));
+        _timeBeforeMultiply = config.Bind("Copulation", "TimeBeforeMultiply", 5f, new ConfigDescription("Seconds two of the same enemy must stay near each other before they multiply. Doubled artifacts halve this.", new AcceptableValueRange<float>(0.5f, 60f)));
         _cooldown = config.Bind("Copulation", "Cooldown", 60f, new ConfigDescription("Seconds before those enemies can multiply again. Doubled artifacts halve this.", new AcceptableValueRange<float>(1f, 300f)));
         _radius = config.Bind("Copulation", "Radius", 10f, new ConfigDescription("Meters treated as close enough. Larger enemies use three times their body radius when that is wider.", new AcceptableValueRange<float>(1f, 100f)));
     }
 
     public static void RegisterSettings()
     {
-        ModSettingsManager.AddOption(new RiskOfOptions.Options.StepSliderOption(_proximity, new RiskOfOptions.OptionConfigs.StepSliderConfig { min = 0.5f, max = 60f, increment = 0.5f, FormatString = "{0:0.0}s", name = "Time before multiplying", description = "Seconds two of the same enemy must stay near each other. Doubled artifacts halve this.", category = "Copulation" }));
+        ModSettingsManager.AddOption(new RiskOfOptions.Options.StepSliderOption(_timeBeforeMultiply, new RiskOfOptions.OptionConfigs.StepSliderConfig { min = 0.5f, max = 60f, increment = 0.5f, FormatString = "{0:0.0}s", name = "Time before multiplying", description = "Seconds two of the same enemy must stay near each other. Doubled artifacts halve this.", category = "Copulation" }));
         ModSettingsManager.AddOption(new RiskOfOptions.Options.StepSliderOption(_cooldown, new RiskOfOptions.OptionConfigs.StepSliderConfig { min = 1f, max = 300f, increment = 1f, FormatString = "{0:0}s", name = "Cooldown", description = "Seconds before those enemies can multiply again. Doubled artifacts halve this.", category = "Copulation" }));
         ModSettingsManager.AddOption(new RiskOfOptions.Options.StepSliderOption(_radius, new RiskOfOptions.OptionConfigs.StepSliderConfig { min = 1f, max = 100f, increment = 0.5f, FormatString = "{0:0.0}m", name = "Radius", description = "Meters treated as close enough. Larger enemies use three times their body radius when that is wider.", category = "Copulation" }));
     }
@@ -72,12 +72,12 @@ internal static class CopulationArtifact
         }
 
         // These fallbacks equal the Bind defaults and are used when Bind has not run.
-        float requireSeconds = _proximity != null ? _proximity.Value : 5f;
+        float requireSeconds = _timeBeforeMultiply != null ? _timeBeforeMultiply.Value : 5f;
         float cooldown = _cooldown != null ? _cooldown.Value : 60f;
-        float closerTime = level >= 2 ? requireSeconds / level : requireSeconds;
+        float scaledSeconds = level >= 2 ? requireSeconds / level : requireSeconds;
         // Both are divided by the level. For example, a 60s cooldown at level 2 gives 30s, and at
         // level 3 gives 20s.
-        float closerCooldown = level >= 2 ? cooldown / level : cooldown;
+        float scaledCooldown = level >= 2 ? cooldown / level : cooldown;
         float now = Time.time;
         float dt = Time.fixedDeltaTime;
 
@@ -92,7 +92,7 @@ internal static class CopulationArtifact
             {
                 continue;
             }
-            MatchPairs(bodies, now, dt, closerTime, closerCooldown);
+            MatchPairs(bodies, now, dt, scaledSeconds, scaledCooldown);
         }
 
         // Any pair not matched this tick loses its progress, so two bodies must be matched to each
@@ -202,9 +202,9 @@ internal static class CopulationArtifact
                 // The wider of the two ranges applies, and it is compared squared to avoid a
                 // square root. With Radius 10 and a body radius of 4, the range is 12m, compared
                 // against 144.
-                float rangeB = Mathf.Max(rangeA, ProximityRange(b));
+                float range = Mathf.Max(rangeA, ProximityRange(b));
                 float dist = (a.corePosition - b.corePosition).sqrMagnitude;
-                if (dist > rangeB * rangeB || dist >= best)
+                if (dist > range * range || dist >= best)
                 {
                     continue;
                 }
