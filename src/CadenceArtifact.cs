@@ -124,7 +124,7 @@ namespace GalvoLia
             if (level <= 0 || !IsEnemy(body, victim))
                 return;
 
-            // Gate: hits from abilities other than the primary only restore cooldown if Options allows it.
+            // Hits from abilities other than the primary only restore cooldown if Options allows it.
             if (!CountsAsHit(body, inflictor, cleanChain))
                 return;
 
