@@ -221,8 +221,8 @@ namespace GalvoLia
             PayMessage pay = message.ReadMessage<PayMessage>();
             // Returns null if the body is not spawned on this client, and the refund is then
             // skipped.
-            GameObject obj = ClientScene.FindLocalObject(pay.BodyId);
-            CharacterBody body = obj ? obj.GetComponent<CharacterBody>() : null;
+            GameObject bodyObject = ClientScene.FindLocalObject(pay.BodyId);
+            CharacterBody body = bodyObject ? bodyObject.GetComponent<CharacterBody>() : null;
             if (body)
                 Pay(body, pay.Seconds);
         }
