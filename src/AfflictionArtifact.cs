@@ -32,7 +32,7 @@ namespace GalvoLia
         }
 
         private static readonly List<Status> Statuses = new List<Status>();
-        private static readonly List<CharacterBody> Players = new List<CharacterBody>();
+        private static readonly List<CharacterBody> Carriers = new List<CharacterBody>();
         private static float _nextPulse;
 
         public static void Bind(ConfigFile config)
@@ -89,19 +89,19 @@ namespace GalvoLia
 
         private static void Share(float radius)
         {
-            Players.Clear();
+            Carriers.Clear();
             foreach (PlayerCharacterMasterController controller in PlayerCharacterMasterController.instances)
             {
                 CharacterBody body = controller?.master ? controller.master.GetBody() : null;
                 if (body && body.healthComponent && body.healthComponent.alive)
                 {
-                    Players.Add(body);
+                    Carriers.Add(body);
                 }
             }
 
             // With enemy spreading off, one living player has no one to share with, so the enemy
             // scan is skipped too.
-            if (Players.Count < 2 && (_enemies == null || !_enemies.Value))
+            if (Carriers.Count < 2 && (_enemies == null || !_enemies.Value))
             {
                 return;
             }
@@ -124,27 +124,27 @@ namespace GalvoLia
                         continue;
                     }
 
-                    Players.Add(body);
+                    Carriers.Add(body);
                 }
             }
 
-            if (Players.Count < 2)
+            if (Carriers.Count < 2)
             {
                 return;
             }
 
             // At a radius of 5 and level 2 the reach is 10 m, compared as 100 squared.
             float reachSq = radius * radius;
-            for (int id = 0; id < Players.Count; id++)
+            for (int id = 0; id < Carriers.Count; id++)
             {
-                Collect(Players[id]);
+                Collect(Carriers[id]);
                 if (Statuses.Count == 0)
                 {
                     continue;
                 }
 
-                Vector3 source = Players[id].corePosition;
-                for (int other = 0; other < Players.Count; other++)
+                Vector3 source = Carriers[id].corePosition;
+                for (int other = 0; other < Carriers.Count; other++)
                 {
                     if (id == other)
                     {
@@ -154,9 +154,9 @@ namespace GalvoLia
                     // Bodies are visited in list order, so a status passed to a later body in this
                     // pulse is collected again when that body becomes the source and can travel on
                     // to a third body before the pulse ends.
-                    if ((source - Players[other].corePosition).sqrMagnitude <= reachSq)
+                    if ((source - Carriers[other].corePosition).sqrMagnitude <= reachSq)
                     {
-                        Apply(Players[id], Players[other]);
+                        Apply(Carriers[id], Carriers[other]);
                     }
                 }
             }
