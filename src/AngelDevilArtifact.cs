@@ -106,7 +106,7 @@ namespace GalvoLia
         /// Extra rolls from effect levels above 1, per master. Apply drops them whenever a new main
         /// roll lands, so they never outlive it.
         /// </summary>
-        private static readonly Dictionary<int, List<Roll>> SecondRoll = new Dictionary<int, List<Roll>>();
+        private static readonly Dictionary<int, List<Roll>> ExtraRolls = new Dictionary<int, List<Roll>>();
         // The side applied last: true for the angel.
         private static readonly Dictionary<int, bool> ActiveSide = new Dictionary<int, bool>();
 
@@ -324,7 +324,7 @@ namespace GalvoLia
                 ChestReady.Clear(); ChestDeadline.Clear();
                 ReviveDeadline.Clear();
                 ActiveSide.Clear();
-                SecondRoll.Clear();
+                ExtraRolls.Clear();
                 return;
             }
 
@@ -500,7 +500,7 @@ namespace GalvoLia
         private static void ApplyExtraCombat(CharacterBody self)
         {
             List<Roll> rolls;
-            if (!self || !SecondRoll.TryGetValue(MasterId(self), out rolls)) return;
+            if (!self || !ExtraRolls.TryGetValue(MasterId(self), out rolls)) return;
             for (int i = 0; i < rolls.Count; i++) ApplyOneExtra(self, rolls[i]);
         }
 
@@ -586,7 +586,7 @@ namespace GalvoLia
                     ReadExclusive(self.body, out angel, out devil);
                     // Everything here runs before orig, so all of orig's handling sees the changed
                     // damage, crit flag and proc coefficient.
-                    if (angel == HalfDamageTaken || SecondIs(self.body, true, HalfDamageTaken))
+                    if (angel == HalfDamageTaken || HasExtraRoll(self.body, true, HalfDamageTaken))
                         damageInfo.damage *= 0.5f;
                 }
 
@@ -599,7 +599,7 @@ namespace GalvoLia
                     ReadExclusive(attackerBody, out angel, out devil);
                     // No crit turns a critical hit back into a normal one; the crit nerf leaves
                     // it at 10%; the on-hit curse removes the proc coefficient, crit or not.
-                    if ((devil == NoCrit || SecondIs(attackerBody, false, NoCrit)) && damageInfo.crit)
+                    if ((devil == NoCrit || HasExtraRoll(attackerBody, false, NoCrit)) && damageInfo.crit)
                     {
                         // Dividing by the crit multiplier undoes the crit bonus: a 2x crit of 40
                         // goes back to 20. The floor of 1 keeps a multiplier below 1 from raising
@@ -608,9 +608,9 @@ namespace GalvoLia
                         damageInfo.damage /= multiplier;
                         damageInfo.crit = false;
                     }
-                    else if ((devil == CritNerf || SecondIs(attackerBody, false, CritNerf)) && damageInfo.crit)
+                    else if ((devil == CritNerf || HasExtraRoll(attackerBody, false, CritNerf)) && damageInfo.crit)
                         damageInfo.damage *= 0.1f;
-                    if (devil == NoOnHit || SecondIs(attackerBody, false, NoOnHit))
+                    if (devil == NoOnHit || HasExtraRoll(attackerBody, false, NoOnHit))
                         damageInfo.procCoefficient = 0f;
                 }
             }
@@ -622,13 +622,13 @@ namespace GalvoLia
         private static float OnHeal(On.RoR2.HealthComponent.orig_Heal orig, HealthComponent self, float amount, ProcChainMask procChainMask, bool nonRegen)
         {
             // Returning 0 both blocks the heal and tells the caller nothing was healed.
-            if (self && self.body && (Devil(self.body) == NoHeal || SecondIs(self.body, false, NoHeal))) return 0f;
+            if (self && self.body && (Devil(self.body) == NoHeal || HasExtraRoll(self.body, false, NoHeal))) return 0f;
             return orig(self, amount, procChainMask, nonRegen);
         }
 
         private static float OnHealFraction(On.RoR2.HealthComponent.orig_HealFraction orig, HealthComponent self, float fraction, ProcChainMask procChainMask)
         {
-            if (self && self.body && (Devil(self.body) == NoHeal || SecondIs(self.body, false, NoHeal))) return 0f;
+            if (self && self.body && (Devil(self.body) == NoHeal || HasExtraRoll(self.body, false, NoHeal))) return 0f;
             return orig(self, fraction, procChainMask);
         }
 
@@ -659,7 +659,7 @@ namespace GalvoLia
         private static void OnCharacterDeath(On.RoR2.GlobalEventManager.orig_OnCharacterDeath orig, GlobalEventManager self, DamageReport damageReport)
         {
             CharacterBody killer = damageReport != null ? damageReport.attackerBody : null;
-            bool wasNoOnKill = killer && (Devil(killer) == NoOnKill || SecondIs(killer, false, NoOnKill));
+            bool wasNoOnKill = killer && (Devil(killer) == NoOnKill || HasExtraRoll(killer, false, NoOnKill));
             // The previous values are saved and restored, so a death handled inside another
             // death's handling puts back the outer state instead of clearing it.
             CharacterMaster previousMaster = _suppressMaster;
@@ -678,7 +678,7 @@ namespace GalvoLia
         // The killer's own on-kill handling is skipped under the kill-effects curse.
         private static void OnKilledOther(On.RoR2.CharacterBody.orig_OnKilledOtherServer orig, CharacterBody self, DamageReport damageReport)
         {
-            if (self && (Devil(self) == NoOnKill || SecondIs(self, false, NoOnKill))) return;
+            if (self && (Devil(self) == NoOnKill || HasExtraRoll(self, false, NoOnKill))) return;
             orig(self, damageReport);
         }
 
@@ -865,7 +865,7 @@ namespace GalvoLia
             int oldDevil = Count(body, DevilBuff);
             // Extras belong to the previous main roll and go with it. Extras for this roll are
             // added afterwards by ApplyAlongside.
-            SecondRoll.Remove(MasterId(body));
+            ExtraRolls.Remove(MasterId(body));
 
             // A locked skill comes back unless the new roll locks the same one again.
             int oldSkill = Count(body, SkillBuff);
@@ -938,7 +938,7 @@ namespace GalvoLia
 
             int id = MasterId(body);
             List<Roll> kept;
-            if (!SecondRoll.TryGetValue(id, out kept)) { kept = new List<Roll>(); SecondRoll[id] = kept; }
+            if (!ExtraRolls.TryGetValue(id, out kept)) { kept = new List<Roll>(); ExtraRolls[id] = kept; }
             // Extras accumulate until the next Apply clears them.
             kept.Add(roll);
 
@@ -969,10 +969,10 @@ namespace GalvoLia
         /// <summary>
         /// True when the body holds an extra roll of this side and effect.
         /// </summary>
-        private static bool SecondIs(CharacterBody body, bool angel, int effect)
+        private static bool HasExtraRoll(CharacterBody body, bool angel, int effect)
         {
             List<Roll> rolls;
-            if (!body || !SecondRoll.TryGetValue(MasterId(body), out rolls)) return false;
+            if (!body || !ExtraRolls.TryGetValue(MasterId(body), out rolls)) return false;
             for (int i = 0; i < rolls.Count; i++)
                 if (rolls[i].Angel == angel && rolls[i].Effect == effect) return true;
             return false;
@@ -1025,13 +1025,13 @@ namespace GalvoLia
 
                 if (angel != 0)
                 {
-                    if (pulse && (angel == DamageAura || SecondIs(body, true, DamageAura))) PulseDamageAura(body);
-                    if (pulse && (angel == SlowAura || SecondIs(body, true, SlowAura))) PulseSlowAura(body);
-                    if ((angel == DebuffImmune || SecondIs(body, true, DebuffImmune)) && cleanse) StripDebuffs(body);
+                    if (pulse && (angel == DamageAura || HasExtraRoll(body, true, DamageAura))) PulseDamageAura(body);
+                    if (pulse && (angel == SlowAura || HasExtraRoll(body, true, SlowAura))) PulseSlowAura(body);
+                    if ((angel == DebuffImmune || HasExtraRoll(body, true, DebuffImmune)) && cleanse) StripDebuffs(body);
                 }
                 else
                 {
-                    if (devil == NoEquipment || SecondIs(body, false, NoEquipment))
+                    if (devil == NoEquipment || HasExtraRoll(body, false, NoEquipment))
                     {
                         EquipmentSlot slot = body.equipmentSlot;
                         // Stock is zeroed every tick, and OnEquipmentFixed does the same after
@@ -1042,7 +1042,7 @@ namespace GalvoLia
                     if (devil == DisableSkill) LockSkill(body, Count(body, SkillBuff));
                     // Extra rolls can lock a skill too.
                     List<Roll> others;
-                    if (SecondRoll.TryGetValue(MasterId(body), out others))
+                    if (ExtraRolls.TryGetValue(MasterId(body), out others))
                         for (int j = 0; j < others.Count; j++)
                             if (!others[j].Angel && others[j].Effect == DisableSkill)
                                 LockSkill(body, others[j].Slot);
@@ -1154,7 +1154,7 @@ namespace GalvoLia
             {
                 CharacterBody holder = players[i]?.master?.GetBody();
                 if (!holder || holder == attackerBody) continue;
-                if (Angel(holder) != AccuracyAura && !SecondIs(holder, true, AccuracyAura)) continue;
+                if (Angel(holder) != AccuracyAura && !HasExtraRoll(holder, true, AccuracyAura)) continue;
                 // Teams are compared only when both have a team component. Otherwise any attacker
                 // in range counts.
                 if (holder.teamComponent && attackerBody.teamComponent && holder.teamComponent.teamIndex == attackerBody.teamComponent.teamIndex) continue;
@@ -1254,7 +1254,7 @@ namespace GalvoLia
             if (!chest || chest.isChestOpened || IsEquipmentChest(chest)) return;
 
             CharacterBody body = activator.GetComponent<CharacterBody>();
-            if (!body || (Angel(body) != DoubleChest && !SecondIs(body, true, DoubleChest))) return;
+            if (!body || (Angel(body) != DoubleChest && !HasExtraRoll(body, true, DoubleChest))) return;
             int id = MasterId(body);
             bool ready;
             // One chest per window. The flag turns false once used, and only a new roll opens
@@ -1445,7 +1445,7 @@ namespace GalvoLia
                 CharacterBody body = instances[i];
                 if (!body || !AngelBuff || !DevilBuff) continue;
                 int devil = Count(body, DevilBuff);
-                // Bodies with neither buff are skipped. Their extras go when SecondRoll is cleared
+                // Bodies with neither buff are skipped. Their extras go when ExtraRolls is cleared
                 // below.
                 if (devil == 0 && Count(body, AngelBuff) == 0) continue;
                 ClearStatus(body, devil);
@@ -1469,7 +1469,7 @@ namespace GalvoLia
             ChestReady.Clear(); ChestDeadline.Clear();
             ReviveDeadline.Clear();
             ActiveSide.Clear();
-            SecondRoll.Clear();
+            ExtraRolls.Clear();
         }
 
         // Gives back the skill in the slot, or every skill for slot 0.
@@ -1536,10 +1536,10 @@ namespace GalvoLia
             if (!body || amount == 0) return amount;
             int angel, devil;
             ReadExclusive(body, out angel, out devil);
-            if (angel == DoubleGold || SecondIs(body, true, DoubleGold))
+            if (angel == DoubleGold || HasExtraRoll(body, true, DoubleGold))
                 return amount > uint.MaxValue / 2 ? uint.MaxValue : amount * 2;
             // Halving rounds up: 5 gives 3, and 1 still gives 1.
-            if (devil == HalfGold || SecondIs(body, false, HalfGold)) return (amount + 1) / 2;
+            if (devil == HalfGold || HasExtraRoll(body, false, HalfGold)) return (amount + 1) / 2;
             return amount;
         }
 
