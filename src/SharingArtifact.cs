@@ -300,7 +300,7 @@ namespace GalvoLia
             // Read before orig so the copy mirrors the picked-up variant.
             bool isTemp = pickup.isTempItem;
             float decayValue = pickup.decayValue;
-            bool isEthereal = pickup.isRental;
+            bool isRental = pickup.isRental;
 
             Inventory inventory = body.inventory;
             int permanentBefore = inventory.GetItemCountPermanent(itemIndex);
@@ -317,7 +317,7 @@ namespace GalvoLia
             {
                 // Each copy is a single item, rented if the pickup was a rental, temporary with
                 // the same decay if temporary, and permanent otherwise.
-                if (isEthereal) teammate.GiveItemRented(itemIndex, 1);
+                if (isRental) teammate.GiveItemRented(itemIndex, 1);
                 else if (isTemp) teammate.GiveItemTemp(itemIndex, decayValue);
                 else teammate.GiveItemPermanent(itemIndex, 1);
             });
